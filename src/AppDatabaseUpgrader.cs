@@ -153,14 +153,8 @@ namespace PartsDBWebservice
                                         }
                                     }
 
-                                    // finally move onto the next version element, ignore whitespace                               
-                                    xmlReader.Read();
-                                    // Moves on to the next element, which should be the next
-                                    // version; the outer Read then advances again, so that element
-                                    // is passed before the outer loop tests it.
-                                    while( xmlReader.NodeType != XmlNodeType.Element ) {
-                                        if( !xmlReader.Read() ) break;
-                                    }
+                                    // The outer Read moves on to the next version element, so
+                                    // the loop tests every version in turn.
                                 }		 
 		                    }
                             if( bHasError ) {

@@ -13,10 +13,12 @@ namespace PartsDBWebservice
     [ServiceContract]
     public interface IESDWebServiceUIEndPoints 
     {
+        [OperationContract]
         [WebGet(UriTemplate = "login",
             BodyStyle = WebMessageBodyStyle.Bare)]
         Stream getUIWebPageLogin();
 
+        [OperationContract]
         [WebGet(UriTemplate = "settings",
             BodyStyle = WebMessageBodyStyle.Bare)]
         Stream getUIWebPageSettings();
@@ -24,6 +26,7 @@ namespace PartsDBWebservice
         /// <summary>
         /// Shares the "settings" template with the page GET; only the method tells them apart.
         /// </summary>
+        [OperationContract]
         [WebInvoke(UriTemplate = "settings",
             Method = "POST",
             BodyStyle = WebMessageBodyStyle.Bare,
@@ -33,10 +36,12 @@ namespace PartsDBWebservice
         /// <summary>
         /// fileName is a single path segment taken from the URL.
         /// </summary>
+        [OperationContract]
         [WebGet(UriTemplate = "assets/{fileName}",
             BodyStyle = WebMessageBodyStyle.Bare)]
         Stream getUIAssetFile(string fileName);
 
+        [OperationContract]
         [WebGet(UriTemplate = "auth",
             ResponseFormat=WebMessageFormat.Json)]
         Message authenticateUILogin();
