@@ -963,7 +963,7 @@ namespace PartsDBWebservice
                     // page replaces it with the merged object the request built.
                     WebResultHTTPResponse response = WebRequestHTTP.getExportDataFromWebService(endpointID,
                         uriEvaluated, connectionTimeoutSeconds, requestBodyContentEvaluted,
-                         updatedSourceHeaders, expectedResponseRegex, requestMethod, responseDataType, pageNumber, requestParams, out jsonDataDocuments, out requestParams);
+                         updatedSourceHeadersEvaluated, expectedResponseRegex, requestMethod, responseDataType, pageNumber, requestParams, out jsonDataDocuments, out requestParams);
 
                     // Any failed page stops the whole export and returns that page's status and
                     // message. Records already passed to the callback stay in the collection.
@@ -1157,7 +1157,7 @@ namespace PartsDBWebservice
 
                     WebResultHTTPResponse response = WebRequestHTTP.getExportDataFromWebService(endpointID,
                         uriEvaluated, connectionTimeoutSeconds, requestBodyContentEvaluted,
-                         updatedSourceHeaders, expectedResponseRegex, requestMethod, responseDataType, pageNumber, requestParams, out jsonDataDocuments, out requestParams);
+                         updatedSourceHeadersEvaluated, expectedResponseRegex, requestMethod, responseDataType, pageNumber, requestParams, out jsonDataDocuments, out requestParams);
 
                     
                     // Any failed page stops the export. Records already added to recordList stay

@@ -67,6 +67,24 @@ namespace PartsDBWebservice.Tests
         }
 
         [Fact]
+        public void CacheMakerModelsReadsAPathSettingWrittenAsAnExpression()
+        {
+            try
+            {
+                ServiceFixture.saveSettings(ServiceFixture.settingsForm(modelNamePath: "CONCAT(Model, ' ', '{modelYear}', ' ', IF(Country, ==S, 'AU', 'AUS', 'Import'))"));
+
+                JObject reply = get("cache/maker_models");
+
+                Assert.Equal("Falcon 2015 AUS", (string)reply["dataRecords"].Single(model => (string)model["keyMakerModelID"] == "V100-2015")["name"]);
+                Assert.Equal("Falcon 2015 AUS", ServiceFixture.query("SELECT name FROM maker_model WHERE KeyMakerModelID = 'V100-2015'").Single()[0]);
+            }
+            finally
+            {
+                ServiceFixture.saveSettings(ServiceFixture.settingsForm());
+            }
+        }
+
+        [Fact]
         public void CacheMakerModelMappingsReturnsTheMappingsUnderEachCachedModel()
         {
             get("cache/maker_models");
