@@ -163,7 +163,7 @@ namespace PartsDBWebservice
                                     <div class=""form_section_info_div"">Configure settings that control how this PARts DB Addon Connector talks to the PARts DB API to retrieve and store data from PARtsDB.</div>
 
                                     <label for=""WebServicePartsDBURL"">API URL</label>
-                                    <input name=""WebServicePartsDBURL"" id=""WebServicePartsDBURL"" type=""text"" value=""" + HttpUtility.HtmlEncode(ESDWebServiceSettings.WEB_SERVICE_PARTSDB_URL_DOMAIN) + @"""/>
+                                    <input name=""WebServicePartsDBURL"" id=""WebServicePartsDBURL"" type=""text"" value=""" + HttpUtility.HtmlEncode(ESDWebServiceSettings.WEB_SERVICE_PARTSDB_URL_PROTOCOL + ESDWebServiceSettings.WEB_SERVICE_PARTSDB_URL_DOMAIN) + @"""/>
 
                                     <label for=""WebServicePartsDBBrandID"">BrandID</label>
                                     <input name=""WebServicePartsDBBrandID"" id=""WebServicePartsDBBrandID"" type=""text"" value=""" + HttpUtility.HtmlEncode(ESDWebServiceSettings.WEB_SERVICE_PARTSDB_BRAND_ID) + @"""/>

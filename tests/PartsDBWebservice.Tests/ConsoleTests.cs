@@ -45,6 +45,8 @@ namespace PartsDBWebservice.Tests
             HttpReply withoutCookie = ServiceFixture.send("GET", ServiceFixture.UI_URL + "settings");
 
             Assert.Contains("value=\"brand.user\"", withCookie.body);
+            // The API URL is shown as it was saved, so saving the page again keeps its protocol.
+            Assert.Contains("value=\"http://localhost:8090/\"", withCookie.body);
             Assert.Contains("Your session has expired", withoutCookie.body);
             Assert.DoesNotContain("brand.user", withoutCookie.body);
         }
