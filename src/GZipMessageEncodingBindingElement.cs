@@ -25,11 +25,6 @@ namespace PartsDBWebservice
             this.innerBindingElement = messageEncoderBindingElement;
         }
 
-        public MessageEncodingBindingElement InnerMessageEncodingBindingElement
-        {
-            get { return innerBindingElement; }
-        }
-
         public override MessageEncoderFactory CreateMessageEncoderFactory()
         {
             return new GZipMessageEncoderFactory(innerBindingElement.CreateMessageEncoderFactory());

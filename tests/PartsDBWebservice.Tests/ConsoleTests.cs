@@ -56,7 +56,7 @@ namespace PartsDBWebservice.Tests
         {
             try
             {
-                HttpReply reply = ServiceFixture.saveSettings(ServiceFixture.settingsForm(logDateFormat: "yyyy-MM-dd HH:mm:ss", modelNamePath: "Model"));
+                HttpReply reply = ServiceFixture.saveSettings(ServiceFixture.settingsForm(logDateFormat: "yyyy-MM-dd HH:mm:ss"));
 
                 Assert.Equal(1, (int)reply.json["resultStatus"]);
                 Assert.Equal("yyyy-MM-dd HH:mm:ss", ServiceFixture.query("SELECT WebServiceLogDateFormat FROM settings").Single()[0]);
