@@ -137,8 +137,8 @@ namespace PartsDBWebservice
                                         Console.WriteLine( "Updating application database to version: " + sourceVersion );
 
                                         // ReadFrom consumes the whole dbchanges subtree and leaves
-                                        // the reader on the node after its end tag, so the skip
-                                        // below starts from there.
+                                        // the reader on the node after its end tag, where the outer
+                                        // Read goes on from.
                                         dbchanges = XNode.ReadFrom(xmlReader) as XElement;                                      
 
                                         // now loop through all the queries that need to be performed in the dbchange xml element
