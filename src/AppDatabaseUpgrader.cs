@@ -28,10 +28,8 @@ namespace PartsDBWebservice
             // An empty version means it could not be read (see getAppVersion), and then no upgrade
             // is attempted.
             if( version != "" && checkVersionUpgrade( version ) ) {
-                bHasUpgraded = true;
-                // The result of deployment is not checked; true is returned once an upgrade was
-                // found, even if applying it failed.
-                deployVersionUpgrade( version, localDatabaseFile );
+                // True is returned only when every pending version was applied.
+                bHasUpgraded = deployVersionUpgrade( version, localDatabaseFile );
             }
             else {
                 Console.WriteLine( "No updates available for version:" + version );
@@ -103,8 +101,9 @@ namespace PartsDBWebservice
                 // check if the xml file with the appdb upgrade definitions exists
                 string sAppDBpath = AppDomain.CurrentDomain.BaseDirectory + "\\" + VERSION_UPGRADE_FILENAME;
                 if(File.Exists(sAppDBpath) ){
+                    XmlReader xmlReader = null;
                     try{
-                        XmlReader xmlReader = XmlReader.Create( sAppDBpath );            
+                        xmlReader = XmlReader.Create( sAppDBpath );            
                         XElement dbchanges  = null;
                         
                         xmlReader.MoveToContent();
@@ -167,10 +166,14 @@ namespace PartsDBWebservice
                     }
                     catch( Exception ex ){
                         Console.WriteLine( "An error occurred whilst updating the application database\nVersion: " + sourceVersion + " Error: " + ex.Message + " " + ex.InnerException );
+                        bHasError = true;
+                    }
+                    finally{
+                        if( xmlReader != null ) xmlReader.Close();
                     }
                     
-                    // An exception caught above leaves bHasError false, so a failed deployment can
-                    // still be reported as upgraded.
+                    // An exception caught above sets bHasError, so a failed deployment is not
+                    // reported as upgraded.
                     if( !bHasError )
                     {
                         bHasUpgraded    = true;                    
@@ -199,9 +202,10 @@ namespace PartsDBWebservice
             bool bPerformedUpgrade  = true;
             String errorDescription = "";
             String sqlquery         = "";        
+            SQLiteConnection sqlite_conn = null;
 
             try{
-                SQLiteConnection sqlite_conn = new SQLiteConnection("Data Source="+ dataSourceFilePath );
+                sqlite_conn = new SQLiteConnection("Data Source="+ dataSourceFilePath );
                 sqlite_conn.Open();
                 SQLiteCommand sqlite_cmd    = new SQLiteCommand( sqlite_conn );        
                 // All queries of one version and the version update share this transaction, so a
@@ -248,6 +252,7 @@ namespace PartsDBWebservice
             catch( Exception ex ){
                 bPerformedUpgrade   = false;
                 errorDescription    = ex.Message;
+                if( sqlite_conn != null ) sqlite_conn.Close();
             }
 
             if( !bPerformedUpgrade ){

@@ -258,8 +258,11 @@ namespace PartsDBWebservice
                 }
                 finally
                 {
-                    // The connection is closed on success and on failure. The returned result is
-                    // produced before this runs.
+                    // The commands and the connection are closed on success and on failure. The
+                    // returned result is produced before this runs.
+                    foreach (SQLiteCommand command in new SQLiteCommand[] { sqlUpdateCategoryCommand, sqlCreateCategoryCommand, sqlInactivateCategoryCommand, sqlSelectCategoryCommand, sqlSelectNewRecordCommand,
+                        sqlUnUpdateCategoryCommand, sqlSelectCategoryProductCommand, sqlUpdateCategoryProductCommand, sqlInactivateCategoryProductCommand, sqlCreateCategoryProductCommand })
+                        if (command != null) command.Dispose();
                     databaseConnection.Close();
                 }
             }
@@ -276,7 +279,8 @@ namespace PartsDBWebservice
 
         /// <summary>
         /// Process the meta configuration elements of the category document.  When the
-        /// 'dataFields' value is provided the database statements are prepared from it.
+        /// 'dataFields' value is provided the database statements are prepared from it, otherwise
+        /// they are prepared with no data fields.
         /// </summary>
         private void processConfigs(SQLiteConnection databaseConnection, SQLiteTransaction databaseTransaction)
         {
@@ -292,6 +296,9 @@ namespace PartsDBWebservice
                     prepareDatabaseStatements(databaseConnection, databaseTransaction, dataFieldsValues.Split(','));
                 }
             }
+
+            if (sqlUpdateCategoryCommand == null)
+                prepareDatabaseStatements(databaseConnection, databaseTransaction, new string[0]);
         }
 
         /// <summary>
@@ -306,12 +313,13 @@ namespace PartsDBWebservice
 
             // The outer loop runs over CATEGORY_FIELDS, so the SET order follows that array rather
             // than the config order. A name listed twice is added only once, and names not in the
-            // array are ignored.
+            // array are ignored, as are the id, flag and timestamp fields, which the statements set
+            // themselves.
             for (int f = 0; f < CATEGORY_FIELDS.Length; f++)
             {
                 for (int i = 0; i < dataFieldNames.Length; i++)
                 {
-                    if (CATEGORY_FIELDS[f].fieldName == dataFieldNames[i])
+                    if (CATEGORY_FIELDS[f].fieldName == dataFieldNames[i] && CATEGORY_FIELDS[f].dataType == ESDDataImportRecordField.FIELD_TYPE_STRING)
                     {
                         // When no configured name matches, this string stays empty and the update
                         // only refreshes the timestamps and flags.

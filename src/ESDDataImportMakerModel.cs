@@ -122,6 +122,9 @@ namespace PartsDBWebservice
 				}
 				finally
 				{
+					foreach (SQLiteCommand command in new SQLiteCommand[] { sqlUpdateMakerModelCommand, sqlCreateMakerModelCommand, sqlInactivateMakerModelCommand, sqlSelectMakerModelCommand, sqlSelectNewRecordCommand,
+						sqlUnUpdateMakerModelCommand, sqlSelectMakerModelAttributeValueCommand, sqlInactivateMakerModelAttributeValueCommand, sqlCreateMakerModelAttributeValueCommand, sqlUpdateMakerModelAttributeValueCommand })
+						if (command != null) command.Dispose();
 					connection.Close();
 				}
 			}
@@ -138,8 +141,8 @@ namespace PartsDBWebservice
 
 
 		/// <summary>
-		/// If the configs hold no "dataFields", no commands are prepared, and the first command
-		/// used in preRecordProcessing fails. That failure rolls the transaction back.
+		/// If the configs hold no "dataFields", the commands are prepared with no data fields, so
+		/// an update only refreshes the timestamps and flags.
 		/// </summary>
 		private void processConfigs(SQLiteConnection databaseConnection, SQLiteTransaction databaseTransaction)
 		{
@@ -154,11 +157,15 @@ namespace PartsDBWebservice
 					this.prepareDatabaseStatements(databaseConnection, databaseTransaction, dataFields.Split(','));
 				}
 			}
+
+			if (sqlUpdateMakerModelCommand == null)
+				this.prepareDatabaseStatements(databaseConnection, databaseTransaction, new string[0]);
 		}
 		/// <summary>
 		/// Builds the SET list from MAKER_MODEL_FIELDS order, not the order in dataFields, and
-		/// ignores names that are not in that array. For "name,modelCode" the SQL gets ",modelCode
-		/// = ?,name = ?", in array order.
+		/// ignores names that are not in that array, and the id, flags and record timestamps, which
+		/// the statements set themselves. For "name,modelCode" the SQL gets ",modelCode = ?,name =
+		/// ?", in array order.
 		/// </summary>
 		private void prepareDatabaseStatements(SQLiteConnection databaseConnection, SQLiteTransaction databaseTransaction, string[] dataFieldNames)
 		{
@@ -169,12 +176,12 @@ namespace PartsDBWebservice
 			{
 				for (int i = 0; i < dataFieldNames.Length; i++)
 				{
-					if (MAKER_MODEL_FIELDS[j].fieldName == dataFieldNames[i])
+					if (MAKER_MODEL_FIELDS[j].fieldName == dataFieldNames[i] && MAKER_MODEL_FIELDS[j].dataType != 2 &&
+						MAKER_MODEL_FIELDS[j].dataType != 5 && !MAKER_MODEL_FIELDS[j].fieldName.EndsWith("DateTime"))
 					{
 						sqlUpdateDataFields += "," + MAKER_MODEL_FIELDS[j].fieldName + " = ?";
-						// Only these fields get values in processRecords. A listed field with no
-						// case there, such as isActive, makes every record fail with "Unsupported
-						// makerModel field."
+						// Only these fields get values in processRecords, each through its own
+						// case there.
 						updateRecordFields.Add(MAKER_MODEL_FIELDS[j]);
 						break;
 					}
@@ -256,10 +263,10 @@ namespace PartsDBWebservice
 					!sqlData.IsDBNull(1) &&
 					!sqlData.IsDBNull(2))
 				{
-					// The string value is read without a null check, because only columns 0 to 2
-					// are tested. The number is read as a decimal so it can match the document's
-					// numberValue in the tuple key.
-					Tuple<string, string, string, decimal> keys = new Tuple<string, string, string, decimal>(sqlData.GetString(1).ToUpper(), sqlData.GetString(2).ToUpper(), sqlData.GetString(3).ToUpper(),sqlData.GetDecimal(4));
+					// A null string value keys as "", as a document value without a string does.
+					// The number is read as a decimal so it can match the document's numberValue
+					// in the tuple key.
+					Tuple<string, string, string, decimal> keys = new Tuple<string, string, string, decimal>(sqlData.GetString(1).ToUpper(), sqlData.GetString(2).ToUpper(), sqlData.IsDBNull(3) ? "" : sqlData.GetString(3).ToUpper(),sqlData.GetDecimal(4));
 					makerModelAtributeValueKeys[keys] = sqlData.GetInt32(0);
 				} 
 			}

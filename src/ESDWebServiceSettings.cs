@@ -12,6 +12,7 @@ using System.Data.SQLite;
 
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.ServiceModel.Channels;
 
 using Newtonsoft.Json;
@@ -169,12 +170,12 @@ namespace PartsDBWebservice
                         if (rdr["WebServicePartsDBURL"].ToString().ToLower().StartsWith("http://"))
                         {
                             WEB_SERVICE_PARTSDB_URL_PROTOCOL = "http://";
-                            WEB_SERVICE_PARTSDB_URL_DOMAIN = rdr["WebServicePartsDBURL"].ToString().Replace("http://", "");
+                            WEB_SERVICE_PARTSDB_URL_DOMAIN = Regex.Replace(rdr["WebServicePartsDBURL"].ToString(), "http://", "", RegexOptions.IgnoreCase);
                         }
                         else
                         {
                             WEB_SERVICE_PARTSDB_URL_PROTOCOL = "https://";
-                            WEB_SERVICE_PARTSDB_URL_DOMAIN = rdr["WebServicePartsDBURL"].ToString().Replace("https://", "");
+                            WEB_SERVICE_PARTSDB_URL_DOMAIN = Regex.Replace(rdr["WebServicePartsDBURL"].ToString(), "https://", "", RegexOptions.IgnoreCase);
                         }
 
                         settingLoaded = true;

@@ -28,7 +28,7 @@ namespace PartsDBWebservice
             serviceInstaller.ServiceName = "LorlezoPartsDBAddonConnector";
             // Starts the service as soon as installation finishes. Automatic start covers later
             // boots, but on its own would not start the service until the next one.
-            serviceInstaller.AfterInstall += (sender, args) => new ServiceController(serviceInstaller.ServiceName).Start();
+            serviceInstaller.AfterInstall += (sender, args) => { using (ServiceController controller = new ServiceController(serviceInstaller.ServiceName)) controller.Start(); };
             
             Installers.Add(processInstaller);
             Installers.Add(serviceInstaller);

@@ -944,12 +944,12 @@ namespace PartsDBWebservice
                     // 50 records per page on page 3, {pageOffset} becomes 100 and {pageIndex}
                     // becomes 2.
                     string uriEvaluated = dataSourceHTTPProtocol + dataSourceAddress + WebRequestHTTP.replaceDataExportMappingHooks(sourceURILocation, recordsPerPageCount, pageNumber,
-                                lastKeyRecordID, "", "", lastPageIdentifier);
+                                lastKeyRecordID, lastKeyRecordID2, lastKeyRecordID3, lastPageIdentifier);
 
                     string requestBodyContentEvaluted = WebRequestHTTP.replaceDataExportMappingHooks(requestBodyContent, recordsPerPageCount, pageNumber,
-                                lastKeyRecordID, "", "", lastPageIdentifier);
+                                lastKeyRecordID, lastKeyRecordID2, lastKeyRecordID3, lastPageIdentifier);
 
-                    string updatedSourceHeadersEvaluated = WebRequestHTTP.replaceDataExportMappingHooks(updatedSourceHeaders, recordsPerPageCount, pageNumber, lastKeyRecordID, lastKeyRecordID2, "", lastPageIdentifier);
+                    string updatedSourceHeadersEvaluated = WebRequestHTTP.replaceDataExportMappingHooks(updatedSourceHeaders, recordsPerPageCount, pageNumber, lastKeyRecordID, lastKeyRecordID2, lastKeyRecordID3, lastPageIdentifier);
 
                     // pageNumber and pageIdentifier are also exposed as parameters, so expressions
                     // evaluated later in the request can refer to them.
@@ -1142,12 +1142,12 @@ namespace PartsDBWebservice
 
 
                     string uriEvaluated = dataSourceHTTPProtocol + dataSourceAddress + WebRequestHTTP.replaceDataExportMappingHooks(sourceURILocation, recordsPerPageCount, pageNumber,
-                                lastKeyRecordID, "", "", lastPageIdentifier);
+                                lastKeyRecordID, lastKeyRecordID2, lastKeyRecordID3, lastPageIdentifier);
 
                     string requestBodyContentEvaluted = WebRequestHTTP.replaceDataExportMappingHooks(requestBodyContent, recordsPerPageCount, pageNumber,
-                                lastKeyRecordID, "", "", lastPageIdentifier);
+                                lastKeyRecordID, lastKeyRecordID2, lastKeyRecordID3, lastPageIdentifier);
 
-                    string updatedSourceHeadersEvaluated = WebRequestHTTP.replaceDataExportMappingHooks(updatedSourceHeaders, recordsPerPageCount, pageNumber, lastKeyRecordID, lastKeyRecordID2, "", lastPageIdentifier);
+                    string updatedSourceHeadersEvaluated = WebRequestHTTP.replaceDataExportMappingHooks(updatedSourceHeaders, recordsPerPageCount, pageNumber, lastKeyRecordID, lastKeyRecordID2, lastKeyRecordID3, lastPageIdentifier);
 
                     requestParams["pageNumber"] = pageNumber;
                     requestParams["pageIdentifier"] = lastPageIdentifier;

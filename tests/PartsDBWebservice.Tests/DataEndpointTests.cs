@@ -117,6 +117,31 @@ namespace PartsDBWebservice.Tests
         }
 
         [Fact]
+        public void CategoryImportSavesWithoutDataFieldsAndWithAFieldThatTheStatementsSet()
+        {
+            ESDRecordCategory[] records = { new ESDRecordCategory() { keyCategoryID = "C9", name = "Filters" } };
+            Dictionary<string, string> configs = new Dictionary<string, string>() { { ESDocumentConstants.CONFIG_DATA_FIELDS, "name,isActive,createdDateTime" } };
+
+            Assert.Equal(1, new ESDDataImportCategory(new ESDocumentCategory() { dataRecords = records }, "PARTIAL").runImport().resultStatus);
+            Assert.Equal(1, new ESDDataImportCategory(new ESDocumentCategory() { dataRecords = records, configs = configs }, "PARTIAL").runImport().resultStatus);
+
+            Assert.Equal(new object[] { "Filters", "Y" }, ServiceFixture.query("SELECT name, isActive FROM category WHERE keyCategoryID = 'C9'").Single());
+        }
+
+        [Fact]
+        public void MakerModelImportRunsAgainOverAStoredAttributeWithoutAString()
+        {
+            ESDRecordAttributeValue doors = new ESDRecordAttributeValue() { keyAttributeID = "Doors", numberValue = 4 };
+            ESDRecordMakerModel model = new ESDRecordMakerModel() { keyMakerModelID = "V900-2020", name = "Ute", attributes = new List<ESDRecordAttributeValue>() { doors } };
+            ESDocumentMakerModel document = new ESDocumentMakerModel() { dataRecords = new[] { model }, configs = new Dictionary<string, string>() { { ESDocumentConstants.CONFIG_DATA_FIELDS, "name" } } };
+
+            Assert.Equal(1, new ESDDataImportMakerModel(document, "PARTIAL").runImport().resultStatus);
+            Assert.Equal(1, new ESDDataImportMakerModel(document, "PARTIAL").runImport().resultStatus);
+
+            Assert.Equal("Y", ServiceFixture.query("SELECT IsActive FROM model_attribute_value WHERE KeyMakerModelID = 'V900-2020' AND StringValue IS NULL").Single()[0]);
+        }
+
+        [Fact]
         public void CacheKeyLookUpsReadWhatTheImportsWrote()
         {
             get("cache/maker_models");
