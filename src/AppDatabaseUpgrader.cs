@@ -161,8 +161,6 @@ namespace PartsDBWebservice
                                 break;
                             } 
                         } // eof while loop of xml file
-
-                        xmlReader.Close();
                     }
                     catch( Exception ex ){
                         Console.WriteLine( "An error occurred whilst updating the application database\nVersion: " + sourceVersion + " Error: " + ex.Message + " " + ex.InnerException );

@@ -176,8 +176,7 @@ namespace PartsDBWebservice
 			{
 				for (int i = 0; i < dataFieldNames.Length; i++)
 				{
-					if (MAKER_MODEL_FIELDS[j].fieldName == dataFieldNames[i] && MAKER_MODEL_FIELDS[j].dataType != 2 &&
-						MAKER_MODEL_FIELDS[j].dataType != 5 && !MAKER_MODEL_FIELDS[j].fieldName.EndsWith("DateTime"))
+					if (MAKER_MODEL_FIELDS[j].fieldName == dataFieldNames[i] && (MAKER_MODEL_FIELDS[j].dataType == 1 || MAKER_MODEL_FIELDS[j].fieldName.EndsWith("Date")))
 					{
 						sqlUpdateDataFields += "," + MAKER_MODEL_FIELDS[j].fieldName + " = ?";
 						// Only these fields get values in processRecords, each through its own
