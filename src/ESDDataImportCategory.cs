@@ -241,7 +241,7 @@ namespace PartsDBWebservice
                     ESDWebServiceConstants.outputConsoleDatabaseMessage(ESDServerConstantsDatabaseMessages.DATABASE_LOAD_COMPLETE, IMPORT_LABEL);
 
                     resultDocument.resultStatus = ESDServerConstantsStatusCodes.STATUS_SUCCESS;
-                    resultDocument.message = ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[8];
+                    resultDocument.message = ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[ESDWebServiceConstants.DB_LOG_MESSAGE_ID_DATA_PROCESSED];
 
                     return resultDocument;
                 }

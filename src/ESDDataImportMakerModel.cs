@@ -19,20 +19,20 @@ namespace PartsDBWebservice
 		private const string UPDATE_MAKER_MODEL_ATTRIBUTE_VALUE_SQL = "UPDATE model_attribute_value SET StringValue=?, NumberValue=?, IsActive = 'Y', IsUpdated='Y', LastModifiedDateTime = STRFTIME('%s', 'now') * 1000 WHERE ModelAttributeValueID = ?";
 
 		public static ESDDataImportRecordField[] MAKER_MODEL_FIELDS = {
-			new ESDDataImportRecordField { fieldName = "makerModelID", defaultValue = "0", dataType = 2 },
-			new ESDDataImportRecordField { fieldName = "keyMakerModelID", defaultValue = "", dataType = 1 },
-			new ESDDataImportRecordField { fieldName = "keyMakerID", defaultValue = "", dataType = 1 },
-			new ESDDataImportRecordField { fieldName = "modelCode", defaultValue = "", dataType = 1 },
-			new ESDDataImportRecordField { fieldName = "modelSubCode", defaultValue = "", dataType = 1 },
-			new ESDDataImportRecordField { fieldName = "name", defaultValue = "", dataType = 1 },
-			new ESDDataImportRecordField { fieldName = "modelSearchCode", defaultValue = "", dataType = 1 },
-			new ESDDataImportRecordField { fieldName = "groupClass", defaultValue = "", dataType = 1 },
-			new ESDDataImportRecordField { fieldName = "releasedDate", defaultValue = "0", dataType = 3 },
-			new ESDDataImportRecordField { fieldName = "createdDate", defaultValue = "0", dataType = 3 },
-			new ESDDataImportRecordField { fieldName = "isActive", defaultValue = "Y", dataType = 5 },
-			new ESDDataImportRecordField { fieldName = "isUpdated", defaultValue = "Y", dataType = 5 },
-			new ESDDataImportRecordField { fieldName = "createdDateTime", defaultValue = "0", dataType = 3 },
-			new ESDDataImportRecordField { fieldName = "lastModifiedDateTime", defaultValue = "0", dataType = 3 }
+			new ESDDataImportRecordField { fieldName = "makerModelID", defaultValue = "0", dataType = ESDDataImportRecordField.FIELD_TYPE_ID },
+			new ESDDataImportRecordField { fieldName = "keyMakerModelID", defaultValue = "", dataType = ESDDataImportRecordField.FIELD_TYPE_STRING },
+			new ESDDataImportRecordField { fieldName = "keyMakerID", defaultValue = "", dataType = ESDDataImportRecordField.FIELD_TYPE_STRING },
+			new ESDDataImportRecordField { fieldName = "modelCode", defaultValue = "", dataType = ESDDataImportRecordField.FIELD_TYPE_STRING },
+			new ESDDataImportRecordField { fieldName = "modelSubCode", defaultValue = "", dataType = ESDDataImportRecordField.FIELD_TYPE_STRING },
+			new ESDDataImportRecordField { fieldName = "name", defaultValue = "", dataType = ESDDataImportRecordField.FIELD_TYPE_STRING },
+			new ESDDataImportRecordField { fieldName = "modelSearchCode", defaultValue = "", dataType = ESDDataImportRecordField.FIELD_TYPE_STRING },
+			new ESDDataImportRecordField { fieldName = "groupClass", defaultValue = "", dataType = ESDDataImportRecordField.FIELD_TYPE_STRING },
+			new ESDDataImportRecordField { fieldName = "releasedDate", defaultValue = "0", dataType = ESDDataImportRecordField.FIELD_TYPE_DATETIME },
+			new ESDDataImportRecordField { fieldName = "createdDate", defaultValue = "0", dataType = ESDDataImportRecordField.FIELD_TYPE_DATETIME },
+			new ESDDataImportRecordField { fieldName = "isActive", defaultValue = "Y", dataType = ESDDataImportRecordField.FIELD_TYPE_BOOLEAN },
+			new ESDDataImportRecordField { fieldName = "isUpdated", defaultValue = "Y", dataType = ESDDataImportRecordField.FIELD_TYPE_BOOLEAN },
+			new ESDDataImportRecordField { fieldName = "createdDateTime", defaultValue = "0", dataType = ESDDataImportRecordField.FIELD_TYPE_DATETIME },
+			new ESDDataImportRecordField { fieldName = "lastModifiedDateTime", defaultValue = "0", dataType = ESDDataImportRecordField.FIELD_TYPE_DATETIME }
 		};
 
 
@@ -75,11 +75,11 @@ namespace PartsDBWebservice
 		public EcommerceStandardsDocuments.ESDocument runImport()
 		{
 			// Status 10 is the failure default. It changes to 1 only after a successful commit.
-			WebResultHTTPResponse esdResult = new WebResultHTTPResponse(10, "Unable to save the makerModel data to the data set.");
+			WebResultHTTPResponse esdResult = new WebResultHTTPResponse(ESDServerConstantsStatusCodes.STATUS_ERROR, "Unable to save the makerModel data to the data set.");
 
 			try 
 			{
-				ESDWebServiceConstants.outputConsoleDatabaseMessage(1, IMPORT_LABEL);
+				ESDWebServiceConstants.outputConsoleDatabaseMessage(ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ATTEMPT_IMPORT_DATA, IMPORT_LABEL);
 				
 				SQLiteConnection connection = new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFOLDERPATH);
 				connection.Open();
@@ -90,25 +90,25 @@ namespace PartsDBWebservice
 
 				try
 				{
-					ESDWebServiceConstants.outputConsoleDatabaseMessage(2);
+					ESDWebServiceConstants.outputConsoleDatabaseMessage(ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ATTEMPT_PROCESS_CONFIGS);
 					this.processConfigs(connection, transaction);
 					
-					ESDWebServiceConstants.outputConsoleDatabaseMessage(3);
+					ESDWebServiceConstants.outputConsoleDatabaseMessage(ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ATTEMPT_PRE_PROCESS);
 					this.preRecordProcessing();
 					
-					ESDWebServiceConstants.outputConsoleDatabaseMessage(4);
+					ESDWebServiceConstants.outputConsoleDatabaseMessage(ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ATTEMPT_PROCESS);
 					this.processRecords();
 					
-					ESDWebServiceConstants.outputConsoleDatabaseMessage(5);
+					ESDWebServiceConstants.outputConsoleDatabaseMessage(ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ATTEMPT_POST_PROCESS);
 					this.postRecordProcessing();
 
-					ESDWebServiceConstants.outputConsoleDatabaseMessage(6);
+					ESDWebServiceConstants.outputConsoleDatabaseMessage(ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ATTEMPT_COMMIT_CHANGES);
 					transaction.Commit();
 
-					ESDWebServiceConstants.outputConsoleDatabaseMessage(7, IMPORT_LABEL);
+					ESDWebServiceConstants.outputConsoleDatabaseMessage(ESDWebServiceConstants.DB_LOG_MESSAGE_ID_IMPORT_SUCCESS, IMPORT_LABEL);
 
-					esdResult.resultStatus = 1;
-					esdResult.message = ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[8];
+					esdResult.resultStatus = ESDServerConstantsStatusCodes.STATUS_SUCCESS;
+					esdResult.message = ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[ESDWebServiceConstants.DB_LOG_MESSAGE_ID_DATA_PROCESSED];
 				}
 				catch (Exception importException)
 				{
@@ -116,9 +116,9 @@ namespace PartsDBWebservice
 					// result keeps status 10 and carries the error message.
 					transaction.Rollback();
 
-					esdResult.message = string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[11], IMPORT_LABEL) + " Error: " + importException.Message;
+					esdResult.message = string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_IMPORT], IMPORT_LABEL) + " Error: " + importException.Message;
 
-					ESDWebServiceConstants.outputConsoleDatabaseMessage(11, IMPORT_LABEL, "", "", "", "Error: " + importException.Message);
+					ESDWebServiceConstants.outputConsoleDatabaseMessage(ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_IMPORT, IMPORT_LABEL, "", "", "", "Error: " + importException.Message);
 				}
 				finally
 				{
@@ -130,9 +130,9 @@ namespace PartsDBWebservice
 			}
 			catch (Exception generalException)
 			{
-				esdResult.message = string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[12], IMPORT_LABEL) + " Error: " + generalException.Message;
+				esdResult.message = string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_CONNECTION], IMPORT_LABEL) + " Error: " + generalException.Message;
 
-				ESDWebServiceConstants.outputConsoleDatabaseMessage(12, IMPORT_LABEL, "", "", "", "Error: " + generalException.Message);
+				ESDWebServiceConstants.outputConsoleDatabaseMessage(ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_CONNECTION, IMPORT_LABEL, "", "", "", "Error: " + generalException.Message);
 			}
 
 			return esdResult;
@@ -148,10 +148,10 @@ namespace PartsDBWebservice
 		{
 			// Process the ESD Document configs
 			if (esdMakerModel.configs != null &&
-				esdMakerModel.configs.ContainsKey("dataFields"))
+				esdMakerModel.configs.ContainsKey(EcommerceStandardsDocuments.ESDocumentConstants.CONFIG_DATA_FIELDS))
 			{
 				// Set the data fields needed
-				string dataFields = esdMakerModel.configs["dataFields"];
+				string dataFields = esdMakerModel.configs[EcommerceStandardsDocuments.ESDocumentConstants.CONFIG_DATA_FIELDS];
 				if (dataFields != null)
 				{
 					this.prepareDatabaseStatements(databaseConnection, databaseTransaction, dataFields.Split(','));
@@ -176,7 +176,7 @@ namespace PartsDBWebservice
 			{
 				for (int i = 0; i < dataFieldNames.Length; i++)
 				{
-					if (MAKER_MODEL_FIELDS[j].fieldName == dataFieldNames[i] && (MAKER_MODEL_FIELDS[j].dataType == 1 || MAKER_MODEL_FIELDS[j].fieldName.EndsWith("Date")))
+					if (MAKER_MODEL_FIELDS[j].fieldName == dataFieldNames[i] && (MAKER_MODEL_FIELDS[j].dataType == ESDDataImportRecordField.FIELD_TYPE_STRING || MAKER_MODEL_FIELDS[j].fieldName.EndsWith("Date")))
 					{
 						sqlUpdateDataFields += "," + MAKER_MODEL_FIELDS[j].fieldName + " = ?";
 						// Only these fields get values in processRecords, each through its own
@@ -223,7 +223,7 @@ namespace PartsDBWebservice
 			}
 			catch (Exception databaseException)
 			{
-				throw new Exception(9 + " Error: " + databaseException.Message, databaseException);
+				throw new Exception(ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_PREPARE_IMPORT + " Error: " + databaseException.Message, databaseException);
 			}
 		}
 		/// <summary>
@@ -333,7 +333,7 @@ namespace PartsDBWebservice
 						}
 						else
 						{
-							throw new Exception(string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[11], IMPORT_LABEL, recordCount));
+							throw new Exception(string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_IMPORT], IMPORT_LABEL, recordCount));
 						}
 					}
 
@@ -392,7 +392,7 @@ namespace PartsDBWebservice
 						}
 						catch (Exception dataException)
 						{
-							throw new Exception(string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[15], IMPORT_LABEL, dataException.Message, recordCount, recordField.fieldName));
+							throw new Exception(string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_UPDATE_UNKNOWN_RECORD_FIELD], IMPORT_LABEL, dataException.Message, recordCount, recordField.fieldName));
 						}
 					}
 
@@ -411,7 +411,7 @@ namespace PartsDBWebservice
 					}
 					else
 					{
-						throw new Exception(string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[15], IMPORT_LABEL, recordCount, makerModelID));
+						throw new Exception(string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_UPDATE_UNKNOWN_RECORD_FIELD], IMPORT_LABEL, recordCount, makerModelID));
 					}
 				
 
@@ -457,7 +457,7 @@ namespace PartsDBWebservice
 								}
 								else
 								{
-									throw new Exception(string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[17], IMPORT_LABEL, "", recordCount, makerModelID));
+									throw new Exception(string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_ASSIGN_MAPPED_RECORD], IMPORT_LABEL, "", recordCount, makerModelID));
 								}
 							}
 							else
@@ -478,7 +478,7 @@ namespace PartsDBWebservice
 								}
 								else
 								{
-									throw new Exception(string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[17], IMPORT_LABEL, "", recordCount, makerModelID));
+									throw new Exception(string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_ASSIGN_MAPPED_RECORD], IMPORT_LABEL, "", recordCount, makerModelID));
 								}
 							}
 						}
@@ -512,7 +512,7 @@ namespace PartsDBWebservice
 				}
 				catch (Exception generalException)
 				{
-					throw new Exception(string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[16], IMPORT_LABEL, generalException.Message), generalException);
+					throw new Exception(string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_DEACTIVATE_RECORDS], IMPORT_LABEL, generalException.Message), generalException);
 				}
 
 				// Maker Model Attribute Value
@@ -528,7 +528,7 @@ namespace PartsDBWebservice
 				}
 				catch (Exception generalException)
 				{
-					throw new Exception(string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[18], IMPORT_LABEL, generalException.Message), generalException);
+					throw new Exception(string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_DEACTIVATE_MAPPED_RECORDS], IMPORT_LABEL, generalException.Message), generalException);
 				}
 			}
 		}
@@ -542,7 +542,7 @@ namespace PartsDBWebservice
 		/// </summary>
 		public static EcommerceStandardsDocuments.ESDocument getMakerModelKeyIDs(out Dictionary<string, int> keyMakerModelIDs)
 		{
-			EcommerceStandardsDocuments.ESDocument esdResult = new EcommerceStandardsDocuments.ESDocument(10, "Unable to obtain makerModel key Identifiers from the database.");
+			EcommerceStandardsDocuments.ESDocument esdResult = new EcommerceStandardsDocuments.ESDocument(ESDServerConstantsStatusCodes.STATUS_ERROR, "Unable to obtain makerModel key Identifiers from the database.");
 
 			keyMakerModelIDs = new Dictionary<string, int>();
 
@@ -569,14 +569,14 @@ namespace PartsDBWebservice
 					}
 					sqlData.Close();
 
-					esdResult.resultStatus = 1;
+					esdResult.resultStatus = ESDServerConstantsStatusCodes.STATUS_SUCCESS;
 					esdResult.message = "";
 				}
 				catch (Exception importException)
 				{
-					esdResult.message = string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[11], IMPORT_LABEL) + " Error: " + importException.Message;
+					esdResult.message = string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_IMPORT], IMPORT_LABEL) + " Error: " + importException.Message;
 
-					ESDWebServiceConstants.outputConsoleDatabaseMessage(11, IMPORT_LABEL, "", "", "", "Error: " + importException.Message);
+					ESDWebServiceConstants.outputConsoleDatabaseMessage(ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_IMPORT, IMPORT_LABEL, "", "", "", "Error: " + importException.Message);
 				}
 				finally
 				{
@@ -585,9 +585,9 @@ namespace PartsDBWebservice
 			}
 			catch (Exception generalException)
 			{
-				esdResult.message = string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[12], IMPORT_LABEL) + " Error: " + generalException.Message;
+				esdResult.message = string.Format(ESDWebServiceConstants.LANG_ESD_DATABASE_MESSAGES[ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_CONNECTION], IMPORT_LABEL) + " Error: " + generalException.Message;
 
-				ESDWebServiceConstants.outputConsoleDatabaseMessage(12, IMPORT_LABEL, "", "", "", "Error: " + generalException.Message);
+				ESDWebServiceConstants.outputConsoleDatabaseMessage(ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ERROR_CONNECTION, IMPORT_LABEL, "", "", "", "Error: " + generalException.Message);
 			}
 
 			return esdResult;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using EcommerceStandardsDocuments;
 
 namespace PartsDBWebservice
 {
@@ -10,7 +11,7 @@ namespace PartsDBWebservice
         /// resultStatus 3 has the same value as key 3 in LANG_ESD_RESULT_MESSAGES, which is an
         /// unknown-error message.
         /// </summary>
-        public static readonly string ESD_ENDPOINT_FAILURE_JSON = "{\"resultStatus\":\"" + 3 + "\", \"message\":\"Unable to obtain data due to a critical error.\"}";
+        public static readonly string ESD_ENDPOINT_FAILURE_JSON = "{\"resultStatus\":\"" + ESDocument.DOCUMENT_RESULT_FAILED + "\", \"message\":\"Unable to obtain data due to a critical error.\"}";
         public static readonly string ESD_ENDPOINT_CONTENT_TYPE_JSON = "application/json";
 
         public static readonly string ESD_ENDPOINT_RESPONSE_COMPRESSION_GZIP = "gzip";
@@ -42,19 +43,19 @@ namespace PartsDBWebservice
         /// </summary>
         public static readonly Dictionary<int, String> LANG_ESD_ENDPOINTS = new Dictionary<int, string>
         {
-                {0, "Unknown"},
+                {ESD_ENDPOINT_ID_UNKNOWN, "Unknown"},
 
-                {1, "Web Service Status"},
-                {2, "Cache Makers"},
-                {3, "Cache Maker Models"},
-                {4, "Cache Maker Model Attributes"},
-                {5, "Cache Maker Model Mappings"},
-                {6, "Cache Attributes"},
-                {7, "Cache Categories"},
-                {8, "Cache Category Products"},
-                {9, "Cache Products"},
+                {ESD_ENDPOINT_ID_DATA_WEB_SERVICE_STATUS, "Web Service Status"},
+                {ESD_ENDPOINT_ID_CACHE_MAKERS, "Cache Makers"},
+                {ESD_ENDPOINT_ID_CACHE_MAKER_MODELS, "Cache Maker Models"},
+                {ESD_ENDPOINT_ID_CACHE_MAKER_MODEL_ATTRIBUTES, "Cache Maker Model Attributes"},
+                {ESD_ENDPOINT_ID_CACHE_MAKER_MODEL_MAPPINGS, "Cache Maker Model Mappings"},
+                {ESD_ENDPOINT_ID_CACHE_ATTRIBUTES, "Cache Attributes"},
+                {ESD_ENDPOINT_ID_CACHE_CATEGORIES, "Cache Categories"},
+                {ESD_ENDPOINT_ID_CACHE_CATEGORY_PRODUCTS, "Cache Category Products"},
+                {ESD_ENDPOINT_ID_CACHE_PRODUCTS, "Cache Products"},
 
-                {10, "Authenticate User"}
+                {ESD_ENDPOINT_ID_UI_AUTH, "Authenticate User"}
         };
 
         /// <summary>
@@ -171,12 +172,12 @@ namespace PartsDBWebservice
 
             if (!LANG_ESD_RESULT_MESSAGES.TryGetValue(esdResult, out messageTemplate))
             {
-                messageTemplate = LANG_ESD_RESULT_MESSAGES[2];
+                messageTemplate = LANG_ESD_RESULT_MESSAGES[ESDocument.DOCUMENT_RESULT_ERROR];
             }
 
             if (!LANG_ESD_ENDPOINTS.TryGetValue(endpointID, out endpnt))
             {
-                endpnt = LANG_ESD_ENDPOINTS[0];
+                endpnt = LANG_ESD_ENDPOINTS[ESD_ENDPOINT_ID_UNKNOWN];
             }
 
             return messageTemplate.Replace("%1", endpnt);
@@ -192,7 +193,7 @@ namespace PartsDBWebservice
 
             if (!LANG_ESD_ENDPOINTS.TryGetValue(endpointID, out endpnt))
             {
-                endpnt = LANG_ESD_ENDPOINTS[0];
+                endpnt = LANG_ESD_ENDPOINTS[ESD_ENDPOINT_ID_UNKNOWN];
             }
 
             switch (requestMethod)

@@ -77,7 +77,7 @@ namespace PartsDBWebservice
         public Message getWebserviceStatus()
         {
             return respond(ESDWebServiceConstants.ESD_ENDPOINT_ID_DATA_WEB_SERVICE_STATUS, () =>
-                new ESDocument(1, ESDWebServiceConstants.getESDocumentMessage(ESDWebServiceConstants.ESD_ENDPOINT_ID_DATA_WEB_SERVICE_STATUS, 1)));
+                new ESDocument(ESDocument.DOCUMENT_RESULT_SUCCESSFULL, ESDWebServiceConstants.getESDocumentMessage(ESDWebServiceConstants.ESD_ENDPOINT_ID_DATA_WEB_SERVICE_STATUS, ESDocument.DOCUMENT_RESULT_SUCCESSFULL)));
         }
 
         public Message cacheMakers()
@@ -91,7 +91,7 @@ namespace PartsDBWebservice
                 {
                     return result;
                 }
-                return new ESDocumentMaker() { resultStatus = 1, message = ESDWebServiceConstants.getESDocumentMessage(endpointID, 1), dataRecords = makers.ToArray() };
+                return new ESDocumentMaker() { resultStatus = ESDocument.DOCUMENT_RESULT_SUCCESSFULL, message = ESDWebServiceConstants.getESDocumentMessage(endpointID, ESDocument.DOCUMENT_RESULT_SUCCESSFULL), dataRecords = makers.ToArray() };
             });
         }
 
@@ -109,8 +109,8 @@ namespace PartsDBWebservice
 
                 ESDocumentMakerModel document = new ESDocumentMakerModel()
                 {
-                    resultStatus = 1,
-                    message = ESDWebServiceConstants.getESDocumentMessage(endpointID, 1),
+                    resultStatus = ESDocument.DOCUMENT_RESULT_SUCCESSFULL,
+                    message = ESDWebServiceConstants.getESDocumentMessage(endpointID, ESDocument.DOCUMENT_RESULT_SUCCESSFULL),
                     configs = new Dictionary<string, string>() { { ESDocumentConstants.CONFIG_DATA_FIELDS, MAKER_MODEL_DATA_FIELDS } },
                     dataRecords = makerModels.Values.ToArray()
                 };
@@ -159,7 +159,7 @@ namespace PartsDBWebservice
                         }
                     }
                 }
-                return new ESDocumentMakerModelMapping() { resultStatus = 1, message = ESDWebServiceConstants.getESDocumentMessage(endpointID, 1), dataRecords = mappings.ToArray() };
+                return new ESDocumentMakerModelMapping() { resultStatus = ESDocument.DOCUMENT_RESULT_SUCCESSFULL, message = ESDWebServiceConstants.getESDocumentMessage(endpointID, ESDocument.DOCUMENT_RESULT_SUCCESSFULL), dataRecords = mappings.ToArray() };
             });
         }
 
@@ -193,8 +193,8 @@ namespace PartsDBWebservice
 
                 ESDocumentCategory document = new ESDocumentCategory()
                 {
-                    resultStatus = 1,
-                    message = ESDWebServiceConstants.getESDocumentMessage(endpointID, 1),
+                    resultStatus = ESDocument.DOCUMENT_RESULT_SUCCESSFULL,
+                    message = ESDWebServiceConstants.getESDocumentMessage(endpointID, ESDocument.DOCUMENT_RESULT_SUCCESSFULL),
                     configs = new Dictionary<string, string>() { { ESDocumentConstants.CONFIG_DATA_FIELDS, CATEGORY_DATA_FIELDS } },
                     dataRecords = categories.ToArray()
                 };

@@ -259,7 +259,7 @@ namespace PartsDBWebservice
             )
         {
             // The document starts in a failure state and is overwritten on each outcome below.
-            ESDocument document = new ESDocument(3, ESDWebServiceConstants.getESDocumentMessage(2, 3));
+            ESDocument document = new ESDocument(ESDocument.DOCUMENT_RESULT_FAILED, ESDWebServiceConstants.getESDocumentMessage(ESDWebServiceConstants.ESD_ENDPOINT_ID_CACHE_MAKERS, ESDocument.DOCUMENT_RESULT_FAILED));
             int result = 0;
             Console.WriteLine("Saving application settings from its database at: " + LOCALDBFOLDERPATH);
 
@@ -339,7 +339,7 @@ namespace PartsDBWebservice
                         if (loadWebServiceSettings())
                         {
                             document.message = "Settings successfully updated.";
-                            document.resultStatus = 1;
+                            document.resultStatus = ESDocument.DOCUMENT_RESULT_SUCCESSFULL;
                         }
                         else
                         {

@@ -244,7 +244,7 @@ namespace PartsDBWebservice
         /// </summary>
         public static ESDocument saveUISettings(Stream requestBody)
         {
-            ESDocument esDocument = new ESDocument(RESULT_STATUS_FAILED, ESDWebServiceConstants.getESDocumentMessage(10, RESULT_STATUS_FAILED));
+            ESDocument esDocument = new ESDocument(RESULT_STATUS_FAILED, ESDWebServiceConstants.getESDocumentMessage(ESDWebServiceConstants.ESD_ENDPOINT_ID_UI_AUTH, RESULT_STATUS_FAILED));
 
             if (checkUserSessionAuthentication())
             {

@@ -39,7 +39,7 @@ namespace PartsDBWebservice
         {
             ESDWebServiceConstants.outputConsoleMessage(ESDWebServiceConstants.ESD_ENDPOINT_ID_UI_AUTH, ESDWebServiceConstants.ESD_ENDPOINT_METHOD_GET_START, "");
 
-            int resultStatus = ESDWebServiceSettings.checkRequestCredentials(WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization]) ? 1 : 9;
+            int resultStatus = ESDWebServiceSettings.checkRequestCredentials(WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization]) ? ESDocument.DOCUMENT_RESULT_SUCCESSFULL : 9;
             ESDocument document = new ESDocument(resultStatus, ESDWebServiceConstants.getESDocumentMessage(ESDWebServiceConstants.ESD_ENDPOINT_ID_UI_AUTH, resultStatus));
 
             ESDWebServiceConstants.outputConsoleMessage(ESDWebServiceConstants.ESD_ENDPOINT_ID_UI_AUTH, ESDWebServiceConstants.ESD_ENDPOINT_METHOD_GET_END, document.message);

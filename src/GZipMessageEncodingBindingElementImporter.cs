@@ -28,7 +28,7 @@ namespace PartsDBWebservice
             System.Collections.Generic.ICollection<System.Xml.XmlElement> assertions = context.GetBindingAssertions();
             foreach (System.Xml.XmlElement assertion in assertions)
             {
-                if (assertion.NamespaceURI == "http://schemas.microsoft.com/ws/06/2004/mspolicy/netgzip1" && assertion.LocalName == "GZipEncoding")
+                if (assertion.NamespaceURI == GZipMessageEncodingPolicyConstants.GZipEncodingNamespace && assertion.LocalName == GZipMessageEncodingPolicyConstants.GZipEncodingName)
                 {
                     // The matched assertion is removed so the importer does not report it as
                     // unhandled. Breaking right after Remove avoids continuing to enumerate a

@@ -842,7 +842,7 @@ namespace PartsDBWebservice
         /// </summary>
         public static string[] getRecordSetPaths(string recordSetPath, JObject requestParams, int pageNumber)
         {
-            return Regex.Split(UtilsDataParserWebServiceJSON.evaluateJSONExpression(recordSetPath, requestParams, 0, 0, pageNumber), "--UNION--");
+            return Regex.Split(UtilsDataParserWebServiceJSON.evaluateJSONExpression(recordSetPath, requestParams, 0, 0, pageNumber), UtilsDataParserWebServiceJSON.JSON_RECORD_SET_PATH_DELIMITER);
         }
 
         /// <summary>
