@@ -31,10 +31,10 @@ namespace PartsDBWebservice
     {
         public const string IMPORT_LABEL = "Category";
 
-        public const string CATEGORY_DEFAULT_LEVEL1_KEY_CATGORY_ID = "-1";
+        public const string CATEGORY_DEFAULT_LEVEL1_KEY_CATEGORY_ID = "-1";
         public const string CATEGORY_DEFAULT_LEVEL1_NAME = "Products";
 
-        public const string CATEGORY_DEFAULT_LEVEL2_KEY_CATGORY_ID = "-2";
+        public const string CATEGORY_DEFAULT_LEVEL2_KEY_CATEGORY_ID = "-2";
         public const string CATEGORY_DEFAULT_LEVEL2_NAME = "All Products";
         
         /// <summary>
@@ -87,7 +87,7 @@ namespace PartsDBWebservice
         /// are set back to 'Y', so afterwards the flag marks exactly the categories this document
         /// covered.
         /// </summary>
-        private const string UN_UNPDATE_CATEGORY_SQL =
+        private const string UN_UPDATE_CATEGORY_SQL =
             "UPDATE category SET isUpdated='N'";
 
         private const string SELECT_CATEGORY_PRODUCT_SQL =
@@ -197,7 +197,7 @@ namespace PartsDBWebservice
                 ESDWebServiceConstants.outputConsoleDatabaseMessage(ESDServerConstantsDatabaseMessages.LOADING_IMPORT, IMPORT_LABEL);
 
                 SQLiteConnection databaseConnection =
-                        new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFOLDERPATH);
+                        new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFILEPATH);
 
                 databaseConnection.Open();
                     
@@ -350,7 +350,7 @@ namespace PartsDBWebservice
                 sqlSelectNewRecordCommand = new SQLiteCommand(SELECT_NEW_RECORD_SQL, databaseConnection, databaseTransaction);
                 sqlSelectNewRecordCommand.Prepare();
 
-                sqlUnUpdateCategoryCommand = new SQLiteCommand(UN_UNPDATE_CATEGORY_SQL, databaseConnection, databaseTransaction);
+                sqlUnUpdateCategoryCommand = new SQLiteCommand(UN_UPDATE_CATEGORY_SQL, databaseConnection, databaseTransaction);
                 sqlUnUpdateCategoryCommand.Prepare();
 
 
@@ -379,18 +379,18 @@ namespace PartsDBWebservice
         /// </summary>
         private void preRecordProcessing()
         {
-            SQLiteDataReader productDataReader = sqlSelectCategoryCommand.ExecuteReader();
+            SQLiteDataReader categoryDataReader = sqlSelectCategoryCommand.ExecuteReader();
 
-            while (productDataReader.Read())
+            while (categoryDataReader.Read())
             {
                 // Rows with a null id or key are skipped. When keys differ only in case, the last
                 // row read wins.
-                if (!productDataReader.IsDBNull(0) &&
-                    !productDataReader.IsDBNull(1))
-                    categoryKeys[productDataReader.GetString(1).ToUpper()] = productDataReader.GetInt32(0);
+                if (!categoryDataReader.IsDBNull(0) &&
+                    !categoryDataReader.IsDBNull(1))
+                    categoryKeys[categoryDataReader.GetString(1).ToUpper()] = categoryDataReader.GetInt32(0);
             }
 
-            productDataReader.Close();
+            categoryDataReader.Close();
 
             SQLiteDataReader categoryProductDataReader = sqlSelectCategoryProductCommand.ExecuteReader();
 
@@ -696,15 +696,15 @@ namespace PartsDBWebservice
             try
             {
                 SQLiteConnection databaseConnection =
-                        new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFOLDERPATH);
+                        new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFILEPATH);
 
                 databaseConnection.Open();
 
                 try
                 {
-                    SQLiteCommand statusCreateSQLCommand = new SQLiteCommand(SELECT_CATEGORY_SQL, databaseConnection);
+                    SQLiteCommand selectCategorySQLCommand = new SQLiteCommand(SELECT_CATEGORY_SQL, databaseConnection);
 
-                    SQLiteDataReader categoryDataReader = statusCreateSQLCommand.ExecuteReader();
+                    SQLiteDataReader categoryDataReader = selectCategorySQLCommand.ExecuteReader();
 
                     while (categoryDataReader.Read())
                     {
@@ -762,15 +762,15 @@ namespace PartsDBWebservice
             try
             {
                 SQLiteConnection databaseConnection =
-                        new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFOLDERPATH);
+                        new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFILEPATH);
 
                 databaseConnection.Open();
 
                 try
                 {
-                    SQLiteCommand statusCreateSQLCommand = new SQLiteCommand(onlyActive ? SELECT_PRODUCT_CATEGORY_ACTIVE_SQL : SELECT_PRODUCT_CATEGORY_SQL, databaseConnection);
+                    SQLiteCommand selectProductCategorySQLCommand = new SQLiteCommand(onlyActive ? SELECT_PRODUCT_CATEGORY_ACTIVE_SQL : SELECT_PRODUCT_CATEGORY_SQL, databaseConnection);
 
-                    SQLiteDataReader categoryProductDataReader = statusCreateSQLCommand.ExecuteReader();
+                    SQLiteDataReader categoryProductDataReader = selectProductCategorySQLCommand.ExecuteReader();
 
                     while (categoryProductDataReader.Read())
                     {

@@ -11,7 +11,7 @@ namespace PartsDBWebservice
 		private const string UPDATE_MAKER_MODEL_SQL = "UPDATE maker_model SET lastModifiedDateTime=STRFTIME('%s', 'now') * 1000, IsActive='Y', IsUpdated='Y' {0} WHERE MakerModelID = ?";
 		private const string SELECT_NEW_RECORD_SQL = "SELECT last_insert_rowid()";
 		private const string INACTIVATE_MAKER_MODEL_SQL = "UPDATE maker_model SET IsActive='N', IsUpdated='N' WHERE MakerModelID = ?";
-		private const string UN_UNPDATE_MAKER_MODEL_SQL = "UPDATE maker_model SET IsUpdated='N'";
+		private const string UN_UPDATE_MAKER_MODEL_SQL = "UPDATE maker_model SET IsUpdated='N'";
 
 		private const string SELECT_MAKER_MODEL_ATTRIBUTE_VALUE_SQL = "SELECT ModelAttributeValueID, KeyMakerModelID, KeyAttributeID, StringValue, NumberValue FROM model_attribute_value WHERE KeyMakerModelID!='' AND KeyAttributeID!=''";
 		private const string INACTIVATE_MAKER_MODEL_ATTRIBUTE_VALUE_SQL = "UPDATE model_attribute_value SET IsActive='N', IsUpdated='N' WHERE ModelAttributeValueID = ?";
@@ -59,8 +59,8 @@ namespace PartsDBWebservice
 		private Dictionary<string, int> makerModelKeys = new Dictionary<string, int>();
 		private Dictionary<string, int> makerModelUpdatedKeys = new Dictionary<string, int>();
 		
-		private Dictionary<Tuple<string, string, string, decimal>, int> makerModelAtributeValueKeys = new Dictionary<Tuple<string, string, string, decimal>, int>();
-		private Dictionary<Tuple<string, string, string, decimal>, int> makerModelAtributeValueKeysUpdated = new Dictionary<Tuple<string, string, string, decimal>, int>();
+		private Dictionary<Tuple<string, string, string, decimal>, int> makerModelAttributeValueKeys = new Dictionary<Tuple<string, string, string, decimal>, int>();
+		private Dictionary<Tuple<string, string, string, decimal>, int> makerModelAttributeValueKeysUpdated = new Dictionary<Tuple<string, string, string, decimal>, int>();
 
 		private Dictionary<string, string> attributes = new Dictionary<string, string>();
 
@@ -81,7 +81,7 @@ namespace PartsDBWebservice
 			{
 				ESDWebServiceConstants.outputConsoleDatabaseMessage(ESDWebServiceConstants.DB_LOG_MESSAGE_ID_ATTEMPT_IMPORT_DATA, IMPORT_LABEL);
 				
-				SQLiteConnection connection = new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFOLDERPATH);
+				SQLiteConnection connection = new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFILEPATH);
 				connection.Open();
 
 				// Every prepared command is bound to this transaction. Nothing is saved unless all
@@ -205,7 +205,7 @@ namespace PartsDBWebservice
 				sqlSelectNewRecordCommand = new SQLiteCommand(SELECT_NEW_RECORD_SQL, databaseConnection, databaseTransaction);
 				sqlSelectNewRecordCommand.Prepare();
 				
-				sqlUnUpdateMakerModelCommand = new SQLiteCommand(UN_UNPDATE_MAKER_MODEL_SQL, databaseConnection, databaseTransaction);
+				sqlUnUpdateMakerModelCommand = new SQLiteCommand(UN_UPDATE_MAKER_MODEL_SQL, databaseConnection, databaseTransaction);
 				sqlUnUpdateMakerModelCommand.Prepare();
 
 				// Maker Model Attribute Value
@@ -266,7 +266,7 @@ namespace PartsDBWebservice
 					// The number is read as a decimal so it can match the document's numberValue
 					// in the tuple key.
 					Tuple<string, string, string, decimal> keys = new Tuple<string, string, string, decimal>(sqlData.GetString(1).ToUpper(), sqlData.GetString(2).ToUpper(), sqlData.IsDBNull(3) ? "" : sqlData.GetString(3).ToUpper(),sqlData.GetDecimal(4));
-					makerModelAtributeValueKeys[keys] = sqlData.GetInt32(0);
+					makerModelAttributeValueKeys[keys] = sqlData.GetInt32(0);
 				} 
 			}
 			sqlData.Close();
@@ -433,12 +433,12 @@ namespace PartsDBWebservice
 							// A repeated attribute with the same model, attribute, string and
 							// number in this document is written only once. The continue moves on
 							// to the next attribute, not the next record.
-							if(makerModelAtributeValueKeysUpdated.ContainsKey(keys))
+							if(makerModelAttributeValueKeysUpdated.ContainsKey(keys))
 							{
 								// This key has been recorded as an update.
 								continue;
 							}
-							else if(!makerModelAtributeValueKeys.TryGetValue(keys, out makerModelAttributeValueID))
+							else if(!makerModelAttributeValueKeys.TryGetValue(keys, out makerModelAttributeValueID))
 							{
 								// Create the new record
 								sqlCreateMakerModelAttributeValueCommand.Parameters.AddWithValue("@param1", esdRecord.keyMakerModelID);
@@ -453,7 +453,7 @@ namespace PartsDBWebservice
 									makerModelAttributeValueID = Convert.ToInt32(sqlSelectNewRecordCommand.ExecuteScalar());
 
 									// Add the key IDs to our list for deactivation
-									makerModelAtributeValueKeysUpdated[keys] = makerModelAttributeValueID;
+									makerModelAttributeValueKeysUpdated[keys] = makerModelAttributeValueID;
 								}
 								else
 								{
@@ -473,8 +473,8 @@ namespace PartsDBWebservice
 
 									// Removing the key from the loaded map spares this row from
 									// deactivation when the transfer is complete.
-									makerModelAtributeValueKeys.Remove(keys);
-									makerModelAtributeValueKeysUpdated[keys] = makerModelAttributeValueID;
+									makerModelAttributeValueKeys.Remove(keys);
+									makerModelAttributeValueKeysUpdated[keys] = makerModelAttributeValueID;
 								}
 								else
 								{
@@ -519,7 +519,7 @@ namespace PartsDBWebservice
 				// The key IDS left in the list represent records that did not exist in the new data set.
 				try 
 				{
-					foreach (int removeID in makerModelAtributeValueKeys.Values)
+					foreach (int removeID in makerModelAttributeValueKeys.Values)
 					{
 						sqlInactivateMakerModelAttributeValueCommand.Parameters.AddWithValue("@param1", removeID);
 						sqlInactivateMakerModelAttributeValueCommand.ExecuteNonQuery();
@@ -548,7 +548,7 @@ namespace PartsDBWebservice
 
 			try 
 			{
-				SQLiteConnection connection = new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFOLDERPATH);
+				SQLiteConnection connection = new SQLiteConnection("Data Source=" + ESDWebServiceSettings.LOCALDBFILEPATH);
 				connection.Open();
 
 				try

@@ -35,7 +35,7 @@ namespace PartsDBWebservice
         protected override void OnStart(string[] args)
         {
             ESDWebServiceSettings.createWebServiceDatabase();
-            AppDatabaseUpgrader.runVersionUpgrade(ESDWebServiceSettings.LOCALDBFOLDERPATH);
+            AppDatabaseUpgrader.runVersionUpgrade(ESDWebServiceSettings.LOCALDBFILEPATH);
             ESDWebServiceSettings.loadWebServiceSettings();
 
             string baseURL = ESDWebServiceSettings.WEBSERVICE_URL + ":" + ESDWebServiceSettings.WEBSERVICE_PORT + "/";

@@ -34,7 +34,7 @@ namespace PartsDBWebservice
 
         public const string APP_VERSION = "1.0.0.5";
 
-        public static readonly string ESD_DATA_TYPE_STRING = "STIRNG";
+        public static readonly string ESD_DATA_TYPE_STRING = "STRING";
         public static readonly string ESD_DATA_TYPE_NUMBER = "NUMBER";
 
         /// <summary>

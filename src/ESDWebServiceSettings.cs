@@ -42,8 +42,8 @@ namespace PartsDBWebservice
         public static string WEB_SERVICE_PARTSDB_URL_DOMAIN = "api.partsdb.com.au/v1.1/";
         public static string WEB_SERVICE_PARTSDB_URL_PROTOCOL = "https://";
         public static long WEB_SERVICE_PARTSDB_SESSION_TIMEOUT_SECONDS = 1800;
-        public static readonly string LOCALDBFOLDERPATH = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/SyviRa/PartsDBWebservice/app.db3";
-        public static readonly string LOCALDBFOLDERPATH_TEMPLATE = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/SyviRa/PartsDBWebservice/app-partsdb_template.db3";
+        public static readonly string LOCALDBFILEPATH = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/SyviRa/PartsDBWebservice/app.db3";
+        public static readonly string LOCALDBFILEPATH_TEMPLATE = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/SyviRa/PartsDBWebservice/app-partsdb_template.db3";
         
         public static string WEBSERVICE_LOGIN_USER_NAME = "";
         static private string WEBSERVICE_LOGIN_PASSWORD = "";
@@ -97,10 +97,10 @@ namespace PartsDBWebservice
             bool result = false;
             bool settingLoaded = false;
 
-            Console.WriteLine("Loading application settings from its database at: " + LOCALDBFOLDERPATH);
+            Console.WriteLine("Loading application settings from its database at: " + LOCALDBFILEPATH);
             try
             {
-                SQLiteConnection dbConnection = new SQLiteConnection("Data Source=" + LOCALDBFOLDERPATH);
+                SQLiteConnection dbConnection = new SQLiteConnection("Data Source=" + LOCALDBFILEPATH);
                 dbConnection.Open();
                 try
                 {
@@ -261,11 +261,11 @@ namespace PartsDBWebservice
             // The document starts in a failure state and is overwritten on each outcome below.
             ESDocument document = new ESDocument(ESDocument.DOCUMENT_RESULT_FAILED, ESDWebServiceConstants.getESDocumentMessage(ESDWebServiceConstants.ESD_ENDPOINT_ID_CACHE_MAKERS, ESDocument.DOCUMENT_RESULT_FAILED));
             int result = 0;
-            Console.WriteLine("Saving application settings from its database at: " + LOCALDBFOLDERPATH);
+            Console.WriteLine("Saving application settings from its database at: " + LOCALDBFILEPATH);
 
             try
             {
-                SQLiteConnection dbConnection = new SQLiteConnection("Data Source=" + LOCALDBFOLDERPATH);
+                SQLiteConnection dbConnection = new SQLiteConnection("Data Source=" + LOCALDBFILEPATH);
                 dbConnection.Open();
                 try
                 {
@@ -384,7 +384,7 @@ namespace PartsDBWebservice
                 // File.Copy without overwrite fails if the database already exists, so an existing
                 // database is never replaced. That failure and any other, such as a missing
                 // template or folder, just return false.
-                File.Copy(LOCALDBFOLDERPATH_TEMPLATE, LOCALDBFOLDERPATH);
+                File.Copy(LOCALDBFILEPATH_TEMPLATE, LOCALDBFILEPATH);
                 result = true;
             }
             catch { }

@@ -101,7 +101,7 @@ namespace PartsDBWebservice
             // set therefore returns this default message unchanged.
             WebResultHTTPResponse result = new WebResultHTTPResponse(ESDocument.DOCUMENT_RESULT_ERROR, "Unable to upload the ESD data to the data source.");
 
-            HttpWebRequest httpPostRequest = null;
+            HttpWebRequest httpRequest = null;
             HttpWebResponse httpResponse = null;
             StreamReader streamReader = null;
             Stream responseStream = null;
@@ -114,14 +114,14 @@ namespace PartsDBWebservice
 
                 ESDWebServiceConstants.outputConsoleMessage(endpointID, WebServiceDataSourceThread.ENDPOINT_CONSOLE_MESSAGE_LEVEL_VERBOSE, "Attempting to upload data to the web service: " + requestURL);
 
-                httpPostRequest = System.Net.HttpWebRequest.Create(requestURL) as HttpWebRequest;
+                httpRequest = System.Net.HttpWebRequest.Create(requestURL) as HttpWebRequest;
                 // The timeout is given in seconds but HttpWebRequest expects milliseconds. For
                 // example, 30 seconds becomes 30000.
-                httpPostRequest.Timeout = connectionTimeoutSeconds * 1000;
-                httpPostRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+                httpRequest.Timeout = connectionTimeoutSeconds * 1000;
+                httpRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 
 
-                WebHeaderCollection responseHeaders = httpPostRequest.Headers;
+                WebHeaderCollection requestHeaders = httpRequest.Headers;
 
                 //Adds headers to the HTTP request.
                 bool foundContentType = false;
@@ -145,23 +145,23 @@ namespace PartsDBWebservice
                         // Headers throws.
                         if (headerKeyValues[i].Trim().ToUpper().StartsWith(HTTP_HEADER_CONTENT_TYPE_NAME.ToUpper()))
                         {
-                            httpPostRequest.ContentType = headerKeyValues[i].Trim().Substring(HTTP_HEADER_CONTENT_TYPE_NAME.Length).Trim();
+                            httpRequest.ContentType = headerKeyValues[i].Trim().Substring(HTTP_HEADER_CONTENT_TYPE_NAME.Length).Trim();
                             foundContentType = true;
                         }
                         else if (headerKeyValues[i].Trim().ToUpper().StartsWith(HTTP_HEADER_USER_AGENT_NAME.ToUpper()))
                         {
-                            httpPostRequest.UserAgent = headerKeyValues[i].Trim().Substring(HTTP_HEADER_USER_AGENT_NAME.Length).Trim();
+                            httpRequest.UserAgent = headerKeyValues[i].Trim().Substring(HTTP_HEADER_USER_AGENT_NAME.Length).Trim();
                         }
                         else if (headerKeyValues[i].Trim().ToUpper().StartsWith(HTTP_HEADER_ACCEPT.ToUpper()))
                         {
-                            httpPostRequest.Accept = headerKeyValues[i].Trim().Substring(HTTP_HEADER_ACCEPT.Length).Trim();
+                            httpRequest.Accept = headerKeyValues[i].Trim().Substring(HTTP_HEADER_ACCEPT.Length).Trim();
                         }
                         else
                         {
                             // Other lines are added as raw "Name: value" text. A line without a
                             // colon, or another restricted header, makes Add throw, and this is
                             // reported through the general catch.
-                            responseHeaders.Add(headerKeyValues[i]);
+                            requestHeaders.Add(headerKeyValues[i]);
                         }
                     }//End of for each loop.
                 }//End of if statement to check if there are valid HTTP headers to send.
@@ -169,24 +169,24 @@ namespace PartsDBWebservice
                 // If the caller gives no Content-Type, the body is sent as UTF-8 JSON.
                 if (!foundContentType)
                 {
-                    httpPostRequest.ContentType = HTTP_HEADER_CONTENT_TYPE_JSON;
+                    httpRequest.ContentType = HTTP_HEADER_CONTENT_TYPE_JSON;
                 }
 
 
                 // POST is the default. Only PUT, DELETE and GET, matched after trimming and
                 // ignoring case, replace it. Any other text is sent as POST.
-                httpPostRequest.Method = HTTP_METHOD_POST;
+                httpRequest.Method = HTTP_METHOD_POST;
 
                 switch (httpRequestMethod.Trim().ToUpper())
                 {
                     case HTTP_METHOD_PUT:
-                        httpPostRequest.Method = HTTP_METHOD_PUT;
+                        httpRequest.Method = HTTP_METHOD_PUT;
                         break;
                     case HTTP_METHOD_DELETE:
-                        httpPostRequest.Method = HTTP_METHOD_DELETE;
+                        httpRequest.Method = HTTP_METHOD_DELETE;
                         break;
                     case HTTP_METHOD_GET:
-                        httpPostRequest.Method = HTTP_METHOD_GET;
+                        httpRequest.Method = HTTP_METHOD_GET;
                         break;
                 }
 
@@ -194,9 +194,9 @@ namespace PartsDBWebservice
 
                 // GET requests are sent without a body. Calling GetRequestStream on a GET request
                 // throws.
-                if (httpPostRequest.Method != HTTP_METHOD_GET)
+                if (httpRequest.Method != HTTP_METHOD_GET)
                 {
-                    using (var postRequestWriter = new StreamWriter(httpPostRequest.GetRequestStream()))
+                    using (var postRequestWriter = new StreamWriter(httpRequest.GetRequestStream()))
                     {
 
                         using (MemoryStream memoryRequestContentStream = new MemoryStream())
@@ -212,7 +212,7 @@ namespace PartsDBWebservice
                                 // request writer.
                                 if (requestContentEncodingIsZip)
                                 {
-                                    using (GZipStream gzStream = new GZipStream(httpPostRequest.GetRequestStream(),
+                                    using (GZipStream gzStream = new GZipStream(httpRequest.GetRequestStream(),
                                              CompressionMode.Compress))
                                     {
                                         byte[] requestContentData = memoryRequestContentStream.ToArray();
@@ -238,7 +238,7 @@ namespace PartsDBWebservice
 
                 // GetResponse throws a WebException for 4xx and 5xx status codes. Those cases are
                 // handled in the catch below, not by the status check that follows.
-                httpResponse = (System.Net.HttpWebResponse)httpPostRequest.GetResponse();
+                httpResponse = (System.Net.HttpWebResponse)httpRequest.GetResponse();
                 httpResponseCode = httpResponse.StatusCode;
 
                 ESDWebServiceConstants.outputConsoleMessage(endpointID, WebServiceDataSourceThread.ENDPOINT_CONSOLE_MESSAGE_LEVEL_VERBOSE, "Data attempted to be sent via HTTP to data source. Response Code: " + httpResponseCode);
@@ -303,10 +303,10 @@ namespace PartsDBWebservice
             {
                 // The request is aborted and the response closed whatever the outcome, so no
                 // connection is left open after the call returns.
-                if (httpPostRequest != null)
+                if (httpRequest != null)
                 {
-                    httpPostRequest.Abort();
-                    httpPostRequest = null;
+                    httpRequest.Abort();
+                    httpRequest = null;
                 }
 
                 if (httpResponse != null)
@@ -345,7 +345,7 @@ namespace PartsDBWebservice
         /// <param name="jsonDataDocuments">The JSON data returned form the web service.</param>
         /// <param name="pageNumber">The current page number to request.</param>
         /// <returns></returns>
-        public static WebResultHTTPResponse getExportDataFromWebService(int endpointID, string requestURL, int connectionTimeoutSeconds, string requestContent, string dataRequestHeaders, string expectedResponseRegex, string requestMethod, string dataSourceDataType, int pageNumber, JObject intialRequestParams, out List<JToken> jsonDataDocuments, out JObject requestParams)
+        public static WebResultHTTPResponse getExportDataFromWebService(int endpointID, string requestURL, int connectionTimeoutSeconds, string requestContent, string dataRequestHeaders, string expectedResponseRegex, string requestMethod, string dataSourceDataType, int pageNumber, JObject initialRequestParams, out List<JToken> jsonDataDocuments, out JObject requestParams)
         {
             // The out values are assigned before anything can fail, so callers always get a list,
             // possibly empty, and a parameter object.
@@ -355,17 +355,17 @@ namespace PartsDBWebservice
 
             // Initial parameters are copied through the indexer. A name that already exists in the
             // base parameters is overwritten rather than duplicated.
-            if (intialRequestParams != null)
+            if (initialRequestParams != null)
             {
-                foreach (string requestParamName in intialRequestParams.Properties().Select(p => p.Name).ToList())
+                foreach (string requestParamName in initialRequestParams.Properties().Select(p => p.Name).ToList())
                 {
-                    requestParams[requestParamName] = intialRequestParams[requestParamName];
+                    requestParams[requestParamName] = initialRequestParams[requestParamName];
                 }
             }
 
             try
             {
-                HttpWebRequest httpPostRequest = null;
+                HttpWebRequest httpRequest = null;
                 HttpWebResponse httpResponse = null;
 
                 HttpStatusCode httpResponseCode = 0;
@@ -378,8 +378,8 @@ namespace PartsDBWebservice
 
 
                 string requestURLEvaluated = "";
-                string dataRequestHeaderEvaluted = "";
-                string requestContentEvaluted = "";
+                string dataRequestHeaderEvaluated = "";
+                string requestContentEvaluated = "";
 
 
 
@@ -392,18 +392,18 @@ namespace PartsDBWebservice
                     requestURLEvaluated = UtilsDataParserWebServiceJSON.evaluateJSONExpression(requestURL, requestParams, 0, 0, pageNumber);
                     Uri requestURI = new Uri(requestURLEvaluated);
 
-                    httpPostRequest = HttpWebRequest.Create(requestURI) as HttpWebRequest;
-                    httpPostRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-                    httpPostRequest.Timeout = connectionTimeoutSeconds * 1000;
+                    httpRequest = HttpWebRequest.Create(requestURI) as HttpWebRequest;
+                    httpRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+                    httpRequest.Timeout = connectionTimeoutSeconds * 1000;
                     // A fresh cookie container is created for each request. Cookies sent here come
                     // only from "Cookie:" header lines, not from earlier responses.
-                    httpPostRequest.CookieContainer = new CookieContainer();
+                    httpRequest.CookieContainer = new CookieContainer();
 
 
-                    dataRequestHeaderEvaluted = UtilsDataParserWebServiceJSON.evaluateJSONExpression(dataRequestHeaders, requestParams, 0, 0, pageNumber);
+                    dataRequestHeaderEvaluated = UtilsDataParserWebServiceJSON.evaluateJSONExpression(dataRequestHeaders, requestParams, 0, 0, pageNumber);
                     //Adds headers to the HTTP request.
-                    WebHeaderCollection responseHeaders = httpPostRequest.Headers;
-                    string[] headerKeyValues = dataRequestHeaderEvaluted.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    WebHeaderCollection requestHeaders = httpRequest.Headers;
+                    string[] headerKeyValues = dataRequestHeaderEvaluated.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     if (headerKeyValues.Length > 0)
                     {
 
@@ -415,17 +415,17 @@ namespace PartsDBWebservice
                             }
                             if (headerKeyValues[i].Trim().ToUpper().StartsWith(HTTP_HEADER_CONTENT_TYPE_NAME.ToUpper()))
                             {
-                                httpPostRequest.ContentType = headerKeyValues[i].Trim().Substring(HTTP_HEADER_CONTENT_TYPE_NAME.Length).Trim();
+                                httpRequest.ContentType = headerKeyValues[i].Trim().Substring(HTTP_HEADER_CONTENT_TYPE_NAME.Length).Trim();
                                 hasContentType = true;
                             }
                             else if (headerKeyValues[i].Trim().ToUpper().StartsWith(HTTP_HEADER_USER_AGENT_NAME.ToUpper()))
                             {
-                                httpPostRequest.UserAgent = headerKeyValues[i].Trim().Substring(HTTP_HEADER_USER_AGENT_NAME.Length).Trim();
+                                httpRequest.UserAgent = headerKeyValues[i].Trim().Substring(HTTP_HEADER_USER_AGENT_NAME.Length).Trim();
                                 hasUserAgent = true;
                             }
                             else if (headerKeyValues[i].Trim().ToUpper().StartsWith(HTTP_HEADER_ACCEPT.ToUpper()))
                             {
-                                httpPostRequest.Accept = headerKeyValues[i].Trim().Substring(HTTP_HEADER_ACCEPT.Length).Trim();
+                                httpRequest.Accept = headerKeyValues[i].Trim().Substring(HTTP_HEADER_ACCEPT.Length).Trim();
                             }
                             else if (headerKeyValues[i].Trim().ToUpper().StartsWith(HTTP_HEADER_COOKIE.ToUpper()))
                             {
@@ -438,55 +438,55 @@ namespace PartsDBWebservice
                                 {
                                     // Cookies are scoped to the scheme and host of the request URI
                                     // with path "/", so they are sent for any path on that host.
-                                    httpPostRequest.CookieContainer.Add(new Uri(requestURI.Scheme + "://" + requestURI.Host), new Cookie(cookieNameValuePair[0], cookieNameValuePair[1], "/"));
+                                    httpRequest.CookieContainer.Add(new Uri(requestURI.Scheme + "://" + requestURI.Host), new Cookie(cookieNameValuePair[0], cookieNameValuePair[1], "/"));
                                 }
                             }
                             else
                             {
-                                responseHeaders.Add(headerKeyValues[i]);
+                                requestHeaders.Add(headerKeyValues[i]);
                             }
                         }//End of for each loop.
                     }//End of if statement to check if there are valid HTTP headers to send.
 
                     //Set the HTTP request method
-                    httpPostRequest.Method = HTTP_METHOD_GET;
+                    httpRequest.Method = HTTP_METHOD_GET;
 
                     // Unlike the upload method, GET is the default here. Only PUT, DELETE and POST
                     // replace it.
                     switch (requestMethod.Trim().ToUpper())
                     {
                         case HTTP_METHOD_PUT:
-                            httpPostRequest.Method = HTTP_METHOD_PUT;
+                            httpRequest.Method = HTTP_METHOD_PUT;
                             break;
                         case HTTP_METHOD_DELETE:
-                            httpPostRequest.Method = HTTP_METHOD_DELETE;
+                            httpRequest.Method = HTTP_METHOD_DELETE;
                             break;
                         case HTTP_METHOD_POST:
-                            httpPostRequest.Method = HTTP_METHOD_POST;
+                            httpRequest.Method = HTTP_METHOD_POST;
                             break;
                     }
 
-                    if (httpPostRequest.Method != HTTP_METHOD_GET)
+                    if (httpRequest.Method != HTTP_METHOD_GET)
                     {
                         // The logged body is the text before expression evaluation. The text
-                        // actually sent is the evaluated requestContentEvaluted.
+                        // actually sent is the evaluated requestContentEvaluated.
                         ESDWebServiceConstants.outputConsoleMessage(endpointID, WebServiceDataSourceThread.ENDPOINT_CONSOLE_MESSAGE_LEVEL_VERBOSE, "HTTP Request Body: \n\n" + requestContent);
 
-                        using (var postRequestWriter = new StreamWriter(httpPostRequest.GetRequestStream()))
+                        using (var postRequestWriter = new StreamWriter(httpRequest.GetRequestStream()))
                         {
 
                             using (MemoryStream memoryRequestContentStream = new MemoryStream())
                             {
                                 using (StreamWriter memoryRequestContentStreamWriter = new StreamWriter(memoryRequestContentStream))
                                 {
-                                    requestContentEvaluted = UtilsDataParserWebServiceJSON.evaluateJSONExpression(requestContent, requestParams, 0, 0, pageNumber);
-                                    memoryRequestContentStreamWriter.Write(requestContentEvaluted);
+                                    requestContentEvaluated = UtilsDataParserWebServiceJSON.evaluateJSONExpression(requestContent, requestParams, 0, 0, pageNumber);
+                                    memoryRequestContentStreamWriter.Write(requestContentEvaluated);
                                     memoryRequestContentStreamWriter.Flush();
 
 
                                     if (requestContentEncodingIsZip)
                                     {
-                                        using (GZipStream gzStream = new GZipStream(httpPostRequest.GetRequestStream(),
+                                        using (GZipStream gzStream = new GZipStream(httpRequest.GetRequestStream(),
                                                  CompressionMode.Compress))
                                         {
                                             byte[] requestContentData = memoryRequestContentStream.ToArray();
@@ -495,7 +495,7 @@ namespace PartsDBWebservice
                                     }
                                     else
                                     {
-                                        postRequestWriter.Write(requestContentEvaluted);
+                                        postRequestWriter.Write(requestContentEvaluated);
                                     }
 
                                 }
@@ -510,7 +510,7 @@ namespace PartsDBWebservice
 
 
 
-                    httpResponse = (System.Net.HttpWebResponse)httpPostRequest.GetResponse();
+                    httpResponse = (System.Net.HttpWebResponse)httpRequest.GetResponse();
                     httpResponseCode = httpResponse.StatusCode;
 
 
@@ -614,10 +614,10 @@ namespace PartsDBWebservice
                 }
                 finally
                 {
-                    if (httpPostRequest != null)
+                    if (httpRequest != null)
                     {
-                        httpPostRequest.Abort();
-                        httpPostRequest = null;
+                        httpRequest.Abort();
+                        httpRequest = null;
                     }
 
                     if (httpResponse != null)
@@ -654,7 +654,7 @@ namespace PartsDBWebservice
         /// Set-Cookie headers. Success needs both cookies to be present and non-blank.
         /// </summary>
         public static WebResultHTTPResponse createSessionFromWebService(int endpointID, string requestURL, int connectionTimeoutSeconds,
-            string dataRequestHeaders, JObject intialRequestParams, out string sessionID, out string authenticationKey)
+            string dataRequestHeaders, JObject initialRequestParams, out string sessionID, out string authenticationKey)
         {
             // Session creation always evaluates expressions as page 1.
             int pageNumber = 1;
@@ -663,20 +663,20 @@ namespace PartsDBWebservice
             WebResultHTTPResponse result = new WebResultHTTPResponse(ESDocument.DOCUMENT_RESULT_ERROR, "");
             JObject requestParams = UtilsDataParserWebServiceJSON.getRequestParams();
 
-            if (intialRequestParams != null)
+            if (initialRequestParams != null)
             {
-                foreach (string requestParamName in intialRequestParams.Properties().Select(p => p.Name).ToList())
+                foreach (string requestParamName in initialRequestParams.Properties().Select(p => p.Name).ToList())
                 {
                     // Unlike the export method, Add is used here, and JObject.Add throws on a
                     // duplicate name. This happens before the try blocks, so the exception reaches
                     // the caller.
-                    requestParams.Add(requestParamName, intialRequestParams[requestParamName]);
+                    requestParams.Add(requestParamName, initialRequestParams[requestParamName]);
                 }
             }
 
             try
             {
-                HttpWebRequest httpPostRequest = null;
+                HttpWebRequest httpRequest = null;
                 HttpWebResponse httpResponse = null;
 
                 HttpStatusCode httpResponseCode = 0;
@@ -686,7 +686,7 @@ namespace PartsDBWebservice
 
 
                 string requestURLEvaluated = "";
-                string dataRequestHeaderEvaluted = "";
+                string dataRequestHeaderEvaluated = "";
 
 
                 try
@@ -694,15 +694,15 @@ namespace PartsDBWebservice
 
 
                     requestURLEvaluated = UtilsDataParserWebServiceJSON.evaluateJSONExpression(requestURL, requestParams, 0, 0, pageNumber);
-                    httpPostRequest = HttpWebRequest.Create(requestURLEvaluated) as HttpWebRequest;
-                    httpPostRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-                    httpPostRequest.Timeout = connectionTimeoutSeconds * 1000;
+                    httpRequest = HttpWebRequest.Create(requestURLEvaluated) as HttpWebRequest;
+                    httpRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+                    httpRequest.Timeout = connectionTimeoutSeconds * 1000;
 
 
-                    dataRequestHeaderEvaluted = UtilsDataParserWebServiceJSON.evaluateJSONExpression(dataRequestHeaders, requestParams, 0, 0, pageNumber);
+                    dataRequestHeaderEvaluated = UtilsDataParserWebServiceJSON.evaluateJSONExpression(dataRequestHeaders, requestParams, 0, 0, pageNumber);
                     //Adds headers to the HTTP request.
-                    WebHeaderCollection responseHeaders = httpPostRequest.Headers;
-                    string[] headerKeyValues = dataRequestHeaderEvaluted.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    WebHeaderCollection requestHeaders = httpRequest.Headers;
+                    string[] headerKeyValues = dataRequestHeaderEvaluated.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     if (headerKeyValues.Length > 0)
                     {
 
@@ -710,19 +710,19 @@ namespace PartsDBWebservice
                         {
                             if (headerKeyValues[i].Trim().ToUpper().StartsWith(HTTP_HEADER_CONTENT_TYPE_NAME.ToUpper()))
                             {
-                                httpPostRequest.ContentType = headerKeyValues[i].Trim().Substring(HTTP_HEADER_CONTENT_TYPE_NAME.Length).Trim();
+                                httpRequest.ContentType = headerKeyValues[i].Trim().Substring(HTTP_HEADER_CONTENT_TYPE_NAME.Length).Trim();
                             }
                             else if (headerKeyValues[i].Trim().ToUpper().StartsWith(HTTP_HEADER_USER_AGENT_NAME.ToUpper()))
                             {
-                                httpPostRequest.UserAgent = headerKeyValues[i].Trim().Substring(HTTP_HEADER_USER_AGENT_NAME.Length).Trim();
+                                httpRequest.UserAgent = headerKeyValues[i].Trim().Substring(HTTP_HEADER_USER_AGENT_NAME.Length).Trim();
                             }
                             else if (headerKeyValues[i].Trim().ToUpper().StartsWith(HTTP_HEADER_ACCEPT.ToUpper()))
                             {
-                                httpPostRequest.Accept = headerKeyValues[i].Trim().Substring(HTTP_HEADER_ACCEPT.Length).Trim();
+                                httpRequest.Accept = headerKeyValues[i].Trim().Substring(HTTP_HEADER_ACCEPT.Length).Trim();
                             }
                             else
                             {
-                                responseHeaders.Add(headerKeyValues[i]);
+                                requestHeaders.Add(headerKeyValues[i]);
                             }
                         }//End of for each loop.
                     }//End of if statement to check if there are valid HTTP headers to send.
@@ -730,11 +730,11 @@ namespace PartsDBWebservice
 
 
                     //Set the HTTP request method
-                    httpPostRequest.Method = HTTP_METHOD_GET;
+                    httpRequest.Method = HTTP_METHOD_GET;
 
 
 
-                    httpResponse = httpPostRequest.GetResponse() as HttpWebResponse;
+                    httpResponse = httpRequest.GetResponse() as HttpWebResponse;
                     httpResponseCode = httpResponse.StatusCode;
 
 
@@ -784,10 +784,10 @@ namespace PartsDBWebservice
                 }
                 finally
                 {
-                    if (httpPostRequest != null)
+                    if (httpRequest != null)
                     {
-                        httpPostRequest.Abort();
-                        httpPostRequest = null;
+                        httpRequest.Abort();
+                        httpRequest = null;
                     }
 
                     if (httpResponse != null)
@@ -946,7 +946,7 @@ namespace PartsDBWebservice
                     string uriEvaluated = dataSourceHTTPProtocol + dataSourceAddress + WebRequestHTTP.replaceDataExportMappingHooks(sourceURILocation, recordsPerPageCount, pageNumber,
                                 lastKeyRecordID, lastKeyRecordID2, lastKeyRecordID3, lastPageIdentifier);
 
-                    string requestBodyContentEvaluted = WebRequestHTTP.replaceDataExportMappingHooks(requestBodyContent, recordsPerPageCount, pageNumber,
+                    string requestBodyContentEvaluated = WebRequestHTTP.replaceDataExportMappingHooks(requestBodyContent, recordsPerPageCount, pageNumber,
                                 lastKeyRecordID, lastKeyRecordID2, lastKeyRecordID3, lastPageIdentifier);
 
                     string updatedSourceHeadersEvaluated = WebRequestHTTP.replaceDataExportMappingHooks(updatedSourceHeaders, recordsPerPageCount, pageNumber, lastKeyRecordID, lastKeyRecordID2, lastKeyRecordID3, lastPageIdentifier);
@@ -962,7 +962,7 @@ namespace PartsDBWebservice
                     // requestParams is passed in and also received back as the out value. Each
                     // page replaces it with the merged object the request built.
                     WebResultHTTPResponse response = WebRequestHTTP.getExportDataFromWebService(endpointID,
-                        uriEvaluated, connectionTimeoutSeconds, requestBodyContentEvaluted,
+                        uriEvaluated, connectionTimeoutSeconds, requestBodyContentEvaluated,
                          updatedSourceHeadersEvaluated, expectedResponseRegex, requestMethod, responseDataType, pageNumber, requestParams, out jsonDataDocuments, out requestParams);
 
                     // Any failed page stops the whole export and returns that page's status and
@@ -1144,7 +1144,7 @@ namespace PartsDBWebservice
                     string uriEvaluated = dataSourceHTTPProtocol + dataSourceAddress + WebRequestHTTP.replaceDataExportMappingHooks(sourceURILocation, recordsPerPageCount, pageNumber,
                                 lastKeyRecordID, lastKeyRecordID2, lastKeyRecordID3, lastPageIdentifier);
 
-                    string requestBodyContentEvaluted = WebRequestHTTP.replaceDataExportMappingHooks(requestBodyContent, recordsPerPageCount, pageNumber,
+                    string requestBodyContentEvaluated = WebRequestHTTP.replaceDataExportMappingHooks(requestBodyContent, recordsPerPageCount, pageNumber,
                                 lastKeyRecordID, lastKeyRecordID2, lastKeyRecordID3, lastPageIdentifier);
 
                     string updatedSourceHeadersEvaluated = WebRequestHTTP.replaceDataExportMappingHooks(updatedSourceHeaders, recordsPerPageCount, pageNumber, lastKeyRecordID, lastKeyRecordID2, lastKeyRecordID3, lastPageIdentifier);
@@ -1156,7 +1156,7 @@ namespace PartsDBWebservice
 
 
                     WebResultHTTPResponse response = WebRequestHTTP.getExportDataFromWebService(endpointID,
-                        uriEvaluated, connectionTimeoutSeconds, requestBodyContentEvaluted,
+                        uriEvaluated, connectionTimeoutSeconds, requestBodyContentEvaluated,
                          updatedSourceHeadersEvaluated, expectedResponseRegex, requestMethod, responseDataType, pageNumber, requestParams, out jsonDataDocuments, out requestParams);
 
                     
@@ -1251,7 +1251,7 @@ namespace PartsDBWebservice
         {
             // Decides whether to request another page. With zero or fewer records per page, it
             // always returns false.
-            bool hasMorepages = false;
+            bool hasMorePages = false;
             if (recordsPerPageCount > 0)
             {
                 if (!string.IsNullOrWhiteSpace(pageRecordCountJsonPath))
@@ -1269,7 +1269,7 @@ namespace PartsDBWebservice
                         if (pageNodes != null && pageNodes is JArray && pageNodes.Children().Count() >= recordsPerPageCount )
                         {
                             
-                            hasMorepages = true;
+                            hasMorePages = true;
                             break;
                         }
                     }
@@ -1283,12 +1283,12 @@ namespace PartsDBWebservice
                     if (recordCount >= recordsPerPageCount)
                     {
                         
-                        hasMorepages = true;
+                        hasMorePages = true;
                     }
                 }
             }
 
-            return hasMorepages;
+            return hasMorePages;
         }
 
 

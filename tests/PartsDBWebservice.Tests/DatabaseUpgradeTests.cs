@@ -31,7 +31,7 @@ namespace PartsDBWebservice.Tests
             string appdbFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appdb.xml");
             string shippedAppdb = File.ReadAllText(appdbFile);
             string databaseFile = Path.Combine(Path.GetTempPath(), "partsdb-upgrade-test.db3");
-            File.Copy(ESDWebServiceSettings.LOCALDBFOLDERPATH_TEMPLATE, databaseFile, true);
+            File.Copy(ESDWebServiceSettings.LOCALDBFILEPATH_TEMPLATE, databaseFile, true);
             ServiceFixture.query("UPDATE settings SET Version = '1.0.0.3'", databaseFile);
 
             try

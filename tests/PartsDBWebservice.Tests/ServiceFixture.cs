@@ -51,11 +51,11 @@ namespace PartsDBWebservice.Tests
 
         public ServiceFixture()
         {
-            File.Delete(ESDWebServiceSettings.LOCALDBFOLDERPATH);
+            File.Delete(ESDWebServiceSettings.LOCALDBFILEPATH);
             resetApiData();
             new Thread(() => PartsDBApiServer.Main(new[] { API_PORT, apiDataFile })) { IsBackground = true }.Start();
             service.Start();
-            databaseCreated = File.Exists(ESDWebServiceSettings.LOCALDBFOLDERPATH);
+            databaseCreated = File.Exists(ESDWebServiceSettings.LOCALDBFILEPATH);
             // A new database has an empty user and password.
             send("POST", UI_URL + "settings", settingsForm(), null, "partsdba=Og==");
         }
@@ -159,7 +159,7 @@ namespace PartsDBWebservice.Tests
         public static List<object[]> query(string sql, string databaseFile = null)
         {
             List<object[]> rows = new List<object[]>();
-            using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + (databaseFile ?? ESDWebServiceSettings.LOCALDBFOLDERPATH)))
+            using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + (databaseFile ?? ESDWebServiceSettings.LOCALDBFILEPATH)))
             {
                 connection.Open();
                 SQLiteDataReader reader = new SQLiteCommand(sql, connection).ExecuteReader();
