@@ -4,8 +4,6 @@ using System.Data.SQLite;
 using System.Xml;
 using System.Xml.Linq;
 
-using PartsDBWebservice;
-
 namespace PartsDBWebservice
 {
     public class AppDatabaseUpgrader {

@@ -156,9 +156,7 @@ namespace PartsDBWebservice
                         foreach (ESDRecordAttribute attr in ESDWebServiceSettings.modelAttributeProfile.attributes)
                         {
                             string stringValue = "";
-                            decimal numVal;
-
-                            numVal = 0;
+                            decimal numVal = 0;
 
                             if (attr.dataType == ESDRecordAttribute.DATA_TYPE_NUMBER)
                             {
@@ -195,9 +193,7 @@ namespace PartsDBWebservice
                         foreach (ESDRecordAttribute attr in ESDWebServiceSettings.modelAttributeProfile.attributes)
                         {
                             string stringValue = "";
-                            decimal numVal;
-
-                            numVal = 0;
+                            decimal numVal = 0;
 
                             if (attr.keyAttributeID == ESDWebServiceSettings.MODEL_KEY_ATTRIBUTE_ID_COUNTRY)
                             {
@@ -289,8 +285,6 @@ namespace PartsDBWebservice
             JObject requestParams
         )
         {
-            ESDRecordCategory category = new ESDRecordCategory();
-
             string keyCategoryID = UtilsDataParserWebServiceJSON.getRecordFieldValueString("CategoryID", dataRecord, recordIndex, recordSetIndex, pageNumber);
             string keyProductID = UtilsDataParserWebServiceJSON.getRecordFieldValueString("ProductNr", dataRecord, recordIndex, recordSetIndex, pageNumber);
             List<string> productIDs = null;

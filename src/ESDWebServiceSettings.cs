@@ -148,7 +148,7 @@ namespace PartsDBWebservice
                         WEBSERVICE_LOGIN_PASSWORD = (string)rdr["WebServicePass"];
                         // Only an exact uppercase "Y" turns authentication on; "y", "yes" or any
                         // other value leaves it off.
-                        WEBSERVICE_REQUIRES_AUTHENTICATION = ((string)rdr["RequireAuthentication"] == "Y" ? true : false);
+                        WEBSERVICE_REQUIRES_AUTHENTICATION = (string)rdr["RequireAuthentication"] == "Y";
                         WEBSERVICE_DATE_LOG_FORMAT = (string)rdr["WebServiceLogDateFormat"];
 
                         WEB_SERVICE_PARTSDB_URL_DOMAIN = (string)rdr["WebServicePartsDBURL"];

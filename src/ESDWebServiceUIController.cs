@@ -56,7 +56,6 @@ namespace PartsDBWebservice
             WebOperationContext.Current.OutgoingResponse.Headers[HttpResponseHeader.ContentEncoding] = "gzip";
             WebOperationContext.Current.OutgoingResponse.Headers[HttpResponseHeader.ContentType] = "text/html;charset=UTF-8";
 
-            MemoryStream outputStream = new MemoryStream();
             // The buttons call functions in script.js under LORLEZO.partsdb_addon_connector, so
             // renaming either side breaks the page. Every asset link carries the same ?v= value
             // that the settings page shows as its version, so keep them all in step.
@@ -106,7 +105,6 @@ namespace PartsDBWebservice
             WebOperationContext.Current.OutgoingResponse.Headers[HttpResponseHeader.ContentEncoding] = "gzip";
             WebOperationContext.Current.OutgoingResponse.Headers[HttpResponseHeader.ContentType] = "text/html;charset=UTF-8";
 
-            MemoryStream outputStream = new MemoryStream();
             String responseText = "";
 
             if (checkUserSessionAuthentication()) {

@@ -104,7 +104,6 @@ namespace PartsDBWebservice
             HttpWebRequest httpRequest = null;
             HttpWebResponse httpResponse = null;
             StreamReader streamReader = null;
-            Stream responseStream = null;
             bool requestContentEncodingIsZip = false;
 
             HttpStatusCode httpResponseCode = 0;
@@ -320,11 +319,6 @@ namespace PartsDBWebservice
                     streamReader.Close();
                     streamReader = null;
                 }
-
-                if (responseStream != null)
-                {
-                    responseStream = null;
-                }
             }//End of try, catch, and finally statement.
 
             return result;
@@ -371,9 +365,6 @@ namespace PartsDBWebservice
                 HttpStatusCode httpResponseCode = 0;
 
                 StreamReader streamReader = null;
-                Stream responseStream = null;
-                bool hasContentType = false;
-                bool hasUserAgent = false;
                 bool requestContentEncodingIsZip = false;
 
 
@@ -416,12 +407,10 @@ namespace PartsDBWebservice
                             if (headerKeyValues[i].Trim().ToUpper().StartsWith(HTTP_HEADER_CONTENT_TYPE_NAME.ToUpper()))
                             {
                                 httpRequest.ContentType = headerKeyValues[i].Trim().Substring(HTTP_HEADER_CONTENT_TYPE_NAME.Length).Trim();
-                                hasContentType = true;
                             }
                             else if (headerKeyValues[i].Trim().ToUpper().StartsWith(HTTP_HEADER_USER_AGENT_NAME.ToUpper()))
                             {
                                 httpRequest.UserAgent = headerKeyValues[i].Trim().Substring(HTTP_HEADER_USER_AGENT_NAME.Length).Trim();
-                                hasUserAgent = true;
                             }
                             else if (headerKeyValues[i].Trim().ToUpper().StartsWith(HTTP_HEADER_ACCEPT.ToUpper()))
                             {
@@ -631,11 +620,6 @@ namespace PartsDBWebservice
                         streamReader.Close();
                         streamReader = null;
                     }
-
-                    if (responseStream != null)
-                    {
-                        responseStream = null;
-                    }
                 }
             }
             catch (Exception exp)
@@ -680,9 +664,6 @@ namespace PartsDBWebservice
                 HttpWebResponse httpResponse = null;
 
                 HttpStatusCode httpResponseCode = 0;
-
-                StreamReader streamReader = null;
-                Stream responseStream = null;
 
 
                 string requestURLEvaluated = "";
@@ -794,17 +775,6 @@ namespace PartsDBWebservice
                     {
                         httpResponse.Close();
                         httpResponse = null;
-                    }
-
-                    if (streamReader != null)
-                    {
-                        streamReader.Close();
-                        streamReader = null;
-                    }
-
-                    if (responseStream != null)
-                    {
-                        responseStream = null;
                     }
                 }
             }
